@@ -1,0 +1,9 @@
+using System.Data.SqlClient;
+
+namespace WebPatrolServer8
+{
+    public static class CDatabase
+    {
+        public static System.Data.SqlClient.SqlConnection cnn = new SqlConnection();
+    }
+}
