@@ -1114,7 +1114,7 @@ namespace Comm6091
 					}
 					case F1CMD.cmdGetFingermarkState:
 					{
-						GetFingermarkLibStateEventArgs e9 = new GetFingermarkLibStateEventArgs((int)dat[3]);
+						GetFingermarkLibStateEventArgs e9 = new GetFingermarkLibStateEventArgs(dat[3]);
 						e9.SetFingerData(dat);
 						virOnGetFingermarkLibState(e9);
 						break;

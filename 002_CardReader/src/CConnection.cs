@@ -4,7 +4,7 @@ using System.Xml;
 
 namespace CardReader
 {
-	class CConnection
+	public class CConnection
 	{
 		private string m_Path = "";
 		RijndaelCrypto rj = new RijndaelCrypto();
