@@ -10,6 +10,8 @@ using System.Data.SqlClient;
 using System.Data;
 using System.Drawing;
 using WebPatrolServer;
+using WebPatrolServer8;
+using CardReader;
 
 namespace WebPatrolServer
 {
@@ -54,8 +56,8 @@ namespace WebPatrolServer
                 e.UserToken = clientSock;
                 e.RemoteEndPoint = clientSock.RemoteEndPoint;
                 e.SetBuffer(new byte[1000], 0, 1000);
-                clientSock.ReceiveAsync(e);
                 e.Completed += new EventHandler<SocketAsyncEventArgs>(args_Completed);
+                clientSock.ReceiveAsync(e);
             }
         }
 
@@ -306,7 +308,7 @@ namespace WebPatrolServer
                                         ShowInfo("Error:" + cp.m_Description);
                                     }
                                     string ret1 = "";
-                                    int ret2 = 0;
+                                    int ret2 = RouteID > 0 ? SaveF1PatrolRecord(DeviceID, RouteID, cp, out ret1) : 0;
                                     try
                                     {
                                         if (ret2 < 0)

@@ -5,5 +5,6 @@ namespace WebPatrolServer8
     public static class CDatabase
     {
         public static System.Data.SqlClient.SqlConnection cnn = new SqlConnection();
+        public static string CnnStr = "";
     }
 }

@@ -1,0 +1,55 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
+using WebPatrolServer8;
+
+namespace WebPatrolServer
+{
+    public partial class MainForm : Form
+    {
+        internal Listen listen = new Listen();
+        private int port;
+
+        public MainForm(int Port, bool NoCheck, bool For3G)
+        {
+            InitializeComponent();
+            port = Port;
+            listen.NoCheck = NoCheck;
+            listen.For3G = For3G;
+        }
+
+        private void MainForm_Load(object sender, EventArgs e)
+        {
+            listen.list = list;
+            listen.checkBox1 = checkBox1;
+            listen.infoBox = infoBox;
+            listen.pp = pp;
+            listen.clients = new List<ClientInfo>();
+            listen.server = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            listen.server.Bind(new IPEndPoint(IPAddress.Any, port));
+            listen.server.Listen(100);
+            Thread t = new Thread(delegate()
+            {
+                try
+                {
+                    listen.ListenClient();
+                }
+                catch (SocketException)
+                {
+                    // The socket was closed: the window is closing.
+                }
+            });
+            t.IsBackground = true;
+            t.Start();
+        }
+
+        private void MainForm_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            listen.RequestStop();
+            listen.server.Close();
+        }
+    }
+}
