@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using System.Windows.Forms;
 using WebPatrolServer8;
 
@@ -28,22 +25,8 @@ namespace WebPatrolServer
             listen.infoBox = infoBox;
             listen.pp = pp;
             listen.clients = new List<ClientInfo>();
-            listen.server = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            listen.server.Bind(new IPEndPoint(IPAddress.Any, port));
-            listen.server.Listen(100);
-            Thread t = new Thread(delegate()
-            {
-                try
-                {
-                    listen.ListenClient();
-                }
-                catch (SocketException)
-                {
-                    // The socket was closed: the window is closing.
-                }
-            });
-            t.IsBackground = true;
-            t.Start();
+            listen.server = ListenSocket.Bind(port);
+            ListenSocket.Run(listen.ListenClient);
         }
 
         private void MainForm_FormClosed(object sender, FormClosedEventArgs e)
