@@ -2941,7 +2941,14 @@ namespace Comm6091
 
 				}
 				tReceiveTimer.Stop();
-				serialPort1.ReceivedBytesThreshold = 1;
+				try
+				{
+					serialPort1.ReceivedBytesThreshold = 1;
+				}
+				catch (NotImplementedException)
+				{
+					// Mono's SerialPort has no threshold (it raises no DataReceived of its own).
+				}
 
 				serialPort1.Open();
 				m_Opend = true;

@@ -1,0 +1,174 @@
+#!/usr/bin/env python3
+"""Stand-in for the hand-held patrol meter (or the terminal) that ZYF1Comm drives.
+
+    python3 stubs/meter.py --id 300 --version 1.2.3 --records FILE --state FILE [--terminal] [--noise N]
+
+Opens a pseudo-terminal, prints the path of its port (ZYF1Comm's COMPort) and answers the
+frames ZYF1Comm sends, from its own state. A frame is 7F, device ID (high byte first), command,
+two length bytes, payload, 16-bit sum of the bytes between the flag and the sum, 7F; inside it
+7F travels as 7E 5E and 7E as 7E 5D. A reply has the same layout with a result byte in place of
+the command. A frame with a wrong sum, a wrong length or another meter's ID gets no answer; the
+ID FFFF asks every meter for its ID.
+
+The records file holds a record a line:
+  meter:    SPOTCARD PERSONCARD YYYY-MM-DDTHH:MM:SS [N:item:value | L:item:value ...]
+  terminal: PROBEID CARD YYYY-MM-DDTHH:MM:SS
+with cards as hex digits. A date is taken as its numbers, so an impossible one can be stored.
+After every change the state file is rewritten as key=value lines (id, clock, records, ...).
+--noise N puts a stray byte before the first N replies.
+"""
+import argparse
+import os
+import re
+import tty
+from datetime import datetime
+
+ap = argparse.ArgumentParser()
+ap.add_argument("--id", type=int, required=True)
+ap.add_argument("--version", default="1.0.0")
+ap.add_argument("--records", required=True)
+ap.add_argument("--state", required=True)
+ap.add_argument("--terminal", action="store_true")
+ap.add_argument("--noise", type=int, default=0)
+opts = ap.parse_args()
+
+state = {"id": str(opts.id), "clock": "", "records": "0"}
+records = []
+
+
+def be(value, size):
+    return (value & ((1 << (8 * size)) - 1)).to_bytes(size, "big")
+
+
+def numbers(text):
+    return [int(n) for n in re.split(r"[-T:]", text)]
+
+
+def meter_record(fields):
+    """The 174-byte record CPatrolData reads: person card at 6, spot card at 14, time at 18
+    (year - 2000, month, day, hour, minute, second), then fifteen 10-byte items from 24."""
+    r = bytearray(174)
+    r[6:10] = be(int(fields[1], 16), 4)
+    r[14:18] = be(int(fields[0], 16), 4)
+    t = numbers(fields[2])
+    r[18:24] = bytes([t[0] - 2000] + t[1:6])
+    for i, item in enumerate(fields[3:18]):
+        kind, index, value = item.split(":")
+        at = 24 + 10 * i
+        r[at + 2:at + 4] = be(int(index), 2)
+        if kind == "L":
+            r[at:at + 2] = be(1, 2)
+            r[at + 4] = int(value)
+        else:
+            v = float(value)
+            whole = int(v)
+            fraction = round(abs(v - whole) * 10000)
+            r[at + 4:at + 8] = be(-2 ** 31 if v < 0 and whole == 0 else whole, 4)
+            r[at + 8:at + 10] = be(fraction, 2)
+    return bytes(r)
+
+
+def terminal_item(fields):
+    """The 10-byte item GetTerminalDataEventArgs reads: probe, card, seconds since 2000."""
+    seconds = int((datetime(*numbers(fields[2])) - datetime(2000, 1, 1)).total_seconds())
+    return be(int(fields[0]), 2) + be(int(fields[1], 16), 4) + be(seconds, 4)
+
+
+def load_records():
+    with open(opts.records) as f:
+        for line in f:
+            fields = line.split()
+            if fields and not fields[0].startswith("#"):
+                records.append(terminal_item(fields) if opts.terminal else meter_record(fields))
+
+
+def save_state():
+    state["records"] = str(len(records))
+    tmp = opts.state + ".tmp"
+    with open(tmp, "w") as f:
+        f.writelines("%s=%s\n" % kv for kv in sorted(state.items()))
+    os.replace(tmp, opts.state)
+
+
+def set_clock(p):
+    state["clock"] = "%d%d%d%d-%02d-%02d %02d:%02d:00" % tuple(p[:8])
+    return 0, b""
+
+
+def version(p):
+    return 0, bytes(int(n) for n in opts.version.split("."))
+
+
+def count(p):
+    return 0, be(len(records), 4 if opts.terminal else 2)
+
+
+def record(p):
+    index = int.from_bytes(p, "big")
+    if index >= len(records):
+        return 1, b""
+    return 0, records[index]
+
+
+def clear(p):
+    records.clear()
+    return 0, b""
+
+
+COMMANDS = {0x20: lambda p: (0, b""), 0x22: set_clock, 0x31: version, 0x25: count, 0x23: record, 0x26: clear}
+
+
+def escape(data):
+    return data.replace(b"\x7e", b"\x7e\x5d").replace(b"\x7f", b"\x7e\x5e")
+
+
+def unescape(data):
+    return data.replace(b"\x7e\x5e", b"\x7f").replace(b"\x7e\x5d", b"\x7e")
+
+
+def answer(body):
+    """The reply to one unescaped frame body, or None for silence."""
+    if len(body) < 7 or int.from_bytes(body[-2:], "big") != sum(body[:-2]) & 0xFFFF:
+        return None
+    device, command, length = int.from_bytes(body[0:2], "big"), body[2], int.from_bytes(body[3:5], "big")
+    payload = body[5:-2]
+    if length != len(payload) or command not in COMMANDS:
+        return None
+    if device != opts.id and not (command == 0x20 and device == 0xFFFF):
+        return None
+    result, data = COMMANDS[command](payload)
+    save_state()
+    reply = be(opts.id, 2) + bytes([result]) + be(len(data), 2) + data
+    return b"\x7f" + escape(reply + be(sum(reply), 2)) + b"\x7f"
+
+
+def main():
+    global noise
+    load_records()
+    save_state()
+    master, slave = os.openpty()
+    tty.setraw(slave)
+    print(os.ttyname(slave), flush=True)
+    noise, buf = opts.noise, b""
+    while True:
+        buf += os.read(master, 4096)
+        while True:
+            start = buf.find(b"\x7f")
+            end = buf.find(b"\x7f", start + 1)
+            if start < 0 or end < 0:
+                buf = buf[start:] if start >= 0 else b""
+                break
+            if end == start + 1:
+                buf = buf[end:]
+                continue
+            reply = answer(unescape(buf[start + 1:end]))
+            buf = buf[end + 1:]
+            if reply is not None:
+                if noise > 0:
+                    noise -= 1
+                    reply = b"\x00" + reply
+                os.write(master, reply)
+
+
+if __name__ == "__main__":
+    main()
