@@ -14,7 +14,9 @@ The records file holds a record a line:
   meter:    SPOTCARD PERSONCARD YYYY-MM-DDTHH:MM:SS [N:item:value | L:item:value ...]
   terminal: PROBEID CARD YYYY-MM-DDTHH:MM:SS
 with cards as hex digits. A date is taken as its numbers, so an impossible one can be stored.
-After every change the state file is rewritten as key=value lines (id, clock, records, ...).
+It also keeps what the route-loading commands carry (title, patrol men, spots, machines,
+plants, name tables, fingerprint templates, font and resource blocks, GPRS settings) and
+answers result 0. After every command the state file is rewritten as key=value lines.
 --noise N puts a stray byte before the first N replies.
 """
 import argparse
@@ -115,7 +117,114 @@ def clear(p):
     return 0, b""
 
 
-COMMANDS = {0x20: lambda p: (0, b""), 0x22: set_clock, 0x31: version, 0x25: count, 0x23: record, 0x26: clear}
+def text(b):
+    return b.split(b"\0")[0].decode("utf-8", "replace")
+
+
+def card(b):
+    return b[-4:].hex().upper()
+
+
+def number(limit, fraction):
+    """A value split as CCheckItemInfo splits it: whole part, and ten-thousandths."""
+    whole = int.from_bytes(limit, "big", signed=True)
+    part = int.from_bytes(fraction, "big") / 10000
+    value = -part if whole == -2 ** 31 else whole + part if whole >= 0 else whole - part
+    return ("%.4f" % value).rstrip("0").rstrip(".")
+
+
+def items(p, total):
+    """The 22-byte check items: logic type, unit, item name, six order bytes, then either three
+    limits (a numeric item) or the default value at 13 (a logic item)."""
+    out = []
+    for i in range(total):
+        it = p[22 * i:22 * i + 22]
+        head = "%d:%d" % (it[2], it[3])
+        if int.from_bytes(it[0:2], "big"):
+            options = ",".join(str(o) for o in it[4:9].split(b"\xff")[0])
+            out.append("L:%s:%s:%d" % (head, options, it[13]))
+        else:
+            out.append("N:%s:%s" % (head, ":".join(number(it[10 + 4 * k:14 + 4 * k], it[4 + 2 * k:6 + 2 * k]) for k in range(3))))
+    return " ".join(out)
+
+
+def keep(key, value):
+    state[key] = value
+    return 0, b""
+
+
+def spot_or_machine(p):
+    index, finger, total = (int.from_bytes(p[k:k + 2], "big") for k in (0, 2, 4))
+    if len(p) == 0x16C:
+        return keep("spot.%d" % index, "%s|%s|%d|%s" % (text(p[6:26]), card(p[26:34]), finger, items(p[34:], total)))
+    return keep("machine.%d" % index, "%s|%d|%s" % (text(p[6:36]), finger, items(p[36:], total)))
+
+
+def plant(p):
+    devices = [int.from_bytes(p[38 + 2 * i:40 + 2 * i], "big") for i in range(p[1])]
+    return keep("plant.%d" % p[0], "%s|%s|%d|%s" % (text(p[8:38]), card(p[4:8]), p[2], ",".join(map(str, devices))))
+
+
+def user(p):
+    fingers = [int.from_bytes(p[k:k + 2], "big") for k in (19, 21, 23, 25)]
+    return keep("user.%d" % p[0], "%s|%s|%s" % (text(p[1:11]), card(p[11:19]), ",".join(map(str, fingers))))
+
+
+fingers = {}
+
+
+def finger_state(p):
+    bitmap = bytearray(32)
+    for slot in fingers:
+        bitmap[slot // 8] |= 1 << (slot % 8)
+    return 0, be(len(bitmap), 2) + bytes(bitmap)
+
+
+def finger_write(p):
+    slot = int.from_bytes(p[0:2], "big")
+    if slot >= 256:
+        return 1, b""
+    fingers[slot] = p[2:]
+    return keep("fingers", ",".join(map(str, sorted(fingers))))
+
+
+def finger_read(p):
+    slot = int.from_bytes(p[0:2], "big")
+    return (0, fingers[slot]) if slot in fingers else (1, b"")
+
+
+def finger_clear(p):
+    fingers.clear()
+    return keep("fingers", "")
+
+
+def block(key):
+    """A font or resource block: a 4-byte offset, then its bytes, kept at that offset."""
+    def write(p):
+        offset, data = int.from_bytes(p[0:4], "big"), p[4:]
+        image = bytearray.fromhex(state.get(key, ""))
+        image.extend(bytes(max(0, offset + len(data) - len(image))))
+        image[offset:offset + len(data)] = data
+        return keep(key, image.hex())
+    return write
+
+
+def gprs(p):
+    lines = {"gprs.host": p[0:79], "gprs.port": p[80:87], "gprs.apn": p[96:160]}
+    if len(p) == 288:
+        lines["gprs.login"] = p[160:288]
+    for key, b in lines.items():
+        state[key] = text(b).rstrip("\r")
+    return 0, b""
+
+
+COMMANDS = {0x20: lambda p: (0, b""), 0x22: set_clock, 0x31: version, 0x25: count, 0x23: record, 0x26: clear,
+            0x29: lambda p: keep("title", text(p)), 0x27: user, 0x40: lambda p: keep("current_user", str(p[0])),
+            0x30: spot_or_machine, 0x44: plant,
+            0x50: lambda p: keep("item.%d" % p[0], text(p[2:])), 0x51: lambda p: keep("option.%d" % p[0], text(p[2:])),
+            0x52: lambda p: keep("unit.%d" % p[0], text(p[2:])),
+            0x62: finger_state, 0x64: finger_write, 0x63: finger_read, 0x61: finger_clear,
+            0x32: block("font"), 0x34: block("resource"), 0x73: gprs}
 
 
 def escape(data):

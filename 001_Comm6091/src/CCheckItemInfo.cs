@@ -98,7 +98,7 @@ namespace Comm6091
             int tmp1 = 1;
 
             // Values outside the supported range are clamped before they are split.
-            if (Value > 999999999.9999D)
+            if (Value > 99999999.9999D)
             {
                 Value = 99999999.9999D;
             }
