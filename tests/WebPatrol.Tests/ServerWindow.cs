@@ -38,7 +38,7 @@ sealed class ServerWindow : IDisposable
         form = created;
     }
 
-    static int FreePort()
+    public static int FreePort()
     {
         TcpListener l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
