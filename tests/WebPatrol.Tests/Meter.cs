@@ -18,13 +18,19 @@ sealed class Meter : IDisposable
     readonly Process process;
     readonly string stateFile = Path.GetTempFileName();
 
-    public Meter(string options = "", params string[] records)
+    public Meter(string options = "", params string[] records) : this(true, options, records)
+    {
+    }
+
+    /// <summary>Without watch, nothing raises DataReceived: the port is the caller's to read.</summary>
+    public Meter(bool watch, string options, string[] records)
     {
         string recordsFile = Path.GetTempFileName();
         File.WriteAllLines(recordsFile, records);
         process = StandIn.Start("meter.py", "--id 300 --version 1.2.3 --records \"" + recordsFile + "\" --state \"" + stateFile + "\" " + options, out Port);
         IntPtr handle = Comm.Handle;
-        SerialPortEvents.Watch(Comm);
+        if (watch)
+            SerialPortEvents.Watch(Comm);
         Comm.COMPort = Port;
     }
 

@@ -157,4 +157,19 @@ public class MeterTests
             Assert.Equal(new byte[] { 0x7F, 0x7F, 0x7E, 0, 0, 3, 1, 0x7F, 0x7E }, received[1].Take(9));
         }
     }
+
+    [Fact]
+    public void WriteAndReadPassStraightToThePort()
+    {
+        using (Meter m = new Meter(false, "", new string[0]).Open())
+        {
+            m.Comm.ReadTimeOut = 5000;
+            byte[] getId = { 0x7F, 0xFF, 0xFF, 0x20, 0, 0, 0x02, 0x1E, 0x7F };
+            m.Comm.Write(getId, 0, getId.Length);
+            byte[] reply = new byte[9];
+            for (int got = 0; got < reply.Length; )
+                got += m.Comm.Read(reply, got, reply.Length - got);
+            Assert.Equal(new byte[] { 0x7F, 0x01, 0x2C, 0, 0, 0, 0x00, 0x2D, 0x7F }, reply);
+        }
+    }
 }
