@@ -252,7 +252,6 @@ def answer(body):
 
 
 def main():
-    global noise
     load_records()
     save_state()
     master, slave = os.openpty()
