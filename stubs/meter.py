@@ -2,6 +2,7 @@
 """Stand-in for the hand-held patrol meter (or the terminal) that ZYF1Comm drives.
 
     python3 stubs/meter.py --id 300 --version 1.2.3 --records FILE --state FILE [--terminal] [--noise N]
+                           [--mute N] [--baud N]
 
 Opens a pseudo-terminal, prints the path of its port (ZYF1Comm's COMPort) and answers the
 frames ZYF1Comm sends, from its own state. A frame is 7F, device ID (high byte first), command,
@@ -17,11 +18,14 @@ with cards as hex digits. A date is taken as its numbers, so an impossible one c
 It also keeps what the route-loading commands carry (title, patrol men, spots, machines,
 plants, name tables, fingerprint templates, font and resource blocks, GPRS settings) and
 answers result 0. After every command the state file is rewritten as key=value lines.
---noise N puts a stray byte before the first N replies.
+--noise N puts a stray byte before the first N replies. --mute N answers only the first N
+frames, then stays silent. --baud N sends each reply at the pace of a line of N baud (ten bits a
+byte) rather than at once.
 """
 import argparse
 import os
 import re
+import time
 import tty
 from datetime import datetime
 
@@ -32,6 +36,8 @@ ap.add_argument("--records", required=True)
 ap.add_argument("--state", required=True)
 ap.add_argument("--terminal", action="store_true")
 ap.add_argument("--noise", type=int, default=0)
+ap.add_argument("--mute", type=int, default=-1)
+ap.add_argument("--baud", type=int, default=0)
 opts = ap.parse_args()
 
 state = {"id": str(opts.id), "clock": "", "records": "0"}
@@ -271,11 +277,15 @@ def main():
                 continue
             reply = answer(unescape(buf[start + 1:end]))
             buf = buf[end + 1:]
-            if reply is not None:
+            if reply is not None and opts.mute != 0:
+                opts.mute -= 1
                 if noise > 0:
                     noise -= 1
                     reply = b"\x00" + reply
-                os.write(master, reply)
+                step = 16 if opts.baud else len(reply)
+                for at in range(0, len(reply), step):
+                    os.write(master, reply[at:at + step])
+                    time.sleep(step * 10 / opts.baud if opts.baud else 0)
 
 
 if __name__ == "__main__":

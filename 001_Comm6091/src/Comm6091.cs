@@ -103,7 +103,7 @@ namespace Comm6091
             iYearTmp = iYear;
             iMonthTmp = Data[19];
             // Out-of-range month and day fall back to 1, and time fields to 0.
-            if (iMonthTmp < 0 || iMonthTmp > 12)
+            if (iMonthTmp < 1 || iMonthTmp > 12)
             {
                 iMonth = 1;
             }
@@ -112,7 +112,7 @@ namespace Comm6091
                 iMonth = iMonthTmp;
             }
             iDayTmp = Data[20];
-            if (iDayTmp < 0 || iDayTmp > 31)
+            if (iDayTmp < 1 || iDayTmp > 31)
             {
                 iDay = 1;
             }

@@ -128,8 +128,8 @@ namespace Comm6091
 
 		/// <summary>
 		/// Each virOn... method raises its event only when the args are non-null and a handler is
-		/// attached. Reply events run on SerialPort's DataReceived thread. OnTimeOut and OnRetrying
-		/// can come from that thread or from timer1 on the UI thread.
+		/// attached. Once the control has a handle, reply events, OnTimeOut and OnRetrying all run
+		/// on the thread that made it (serialPort1_DataReceived is handed there).
 		/// </summary>
 		public delegate void TerminalDataReceiveEventArgsEventHandler(object sender, TerminalDataReceiveEventArgs e);
 		public event ZYF1Comm.TerminalDataReceiveEventArgsEventHandler OnTerminalDataReceived;
@@ -890,32 +890,45 @@ namespace Comm6091
 		}
 
 		/// <summary>
-		/// SerialPort raises DataReceived on a secondary thread, so every event raised from here
-		/// fires on that thread. Handlers that touch controls have to marshal to the UI thread.
-		/// timer4_Tick also calls this directly, with null arguments, from the UI thread.
+		/// SerialPort raises DataReceived on a secondary thread. Once the control has a handle, the
+		/// work is handed to the thread that made it, where timer1 ticks and the retry state lives,
+		/// so every event raised from here fires on that thread. timer4_Tick also calls this
+		/// directly, with null arguments, from the UI thread.
 		/// </summary>
 		private void serialPort1_DataReceived(object sender, SerialDataReceivedEventArgs e)
 		{
-			// Stops the reply timer first, so a reply that is being read isn't followed by a
-			// resend of the same command.
-			timer1.Enabled = false;
+			if (InvokeRequired)
+			{
+				BeginInvoke(new SerialDataReceivedEventHandler(serialPort1_DataReceived), sender, e);
+				return;
+			}
 			byte[] dat = new byte[1024];
 			try
 			{
-				// Waits for the rest of the reply to arrive before a single Read: 15 ms normally,
-				// 240 ms for GetData's record replies. Bytes that come after the wait are dropped
-				// by DiscardInBuffer below.
+				// An earlier call may already have read the reply; the reply timer then runs on.
+				if (serialPort1.BytesToRead == 0)
+					return;
+
+				// Stops the reply timer first, so a reply that is being read isn't followed by a
+				// resend of the same command.
+				timer1.Enabled = false;
+				// Waits for the rest of the reply to arrive before the first Read: 15 ms normally,
+				// 240 ms for GetData's record replies.
 				if (CmdType != F1CMD.cmdGetRecord)
 					System.Threading.Thread.Sleep(15);
 				else
 					System.Threading.Thread.Sleep(240);
 
-				if (serialPort1.BytesToRead == 0)
-					return;
-
-				// One read of at most 1024 bytes; anything longer is thrown away with the rest of
-				// the input buffer.
+				// A framed reply is read on, up to 1024 bytes, while its closing 0x7F is still
+				// arriving; what is left after that is thrown away with the rest of the input buffer.
 				int l = serialPort1.Read(dat, 0, 1024);
+				while (l < 1024 && dat[0] == 0x7f && Array.IndexOf(dat, (byte)0x7f, 1, l - 1) < 0)
+				{
+					System.Threading.Thread.Sleep(15);
+					if (serialPort1.BytesToRead == 0)
+						break;
+					l += serialPort1.Read(dat, l, 1024 - l);
+				}
 				serialPort1.DiscardInBuffer();
 
 				byte[] t = new byte[l];
@@ -931,18 +944,20 @@ namespace Comm6091
 				}
 
 				// A reply that doesn't start with the 0x7F flag counts as a failed exchange. The
-				// last command is sent again while m_CurrentRetry is below RetryTimes; otherwise
-				// OnTimeOut is raised.
+				// last command is sent again, as one more retry, while m_CurrentRetry is below
+				// RetryTimes; otherwise OnTimeOut is raised and the count starts over.
 				if (data[0] != 0x7f)
 				{
 					if (m_CurrentRetry < RetryTimes)
 					{
+						m_CurrentRetry++;
 						ReSendLastCommand();
 						timer1.Enabled = true;
 					}
 					else
 					{
 						virOnTimeOut();
+						m_CurrentRetry = 0;
 					}
 					return;
 				}
@@ -1164,8 +1179,12 @@ namespace Comm6091
 
 				}
 			}
-			catch (Exception exp)
+			catch (Exception)
 			{
+				// A reply that can't be read or parsed on an open port counts as no reply: the wait
+				// starts again, so timer1 resends the command or raises OnTimeOut.
+				if (serialPort1.IsOpen)
+					BeginTimeOut();
 			}
 		}
 		/// <summary>
@@ -1484,7 +1503,7 @@ namespace Comm6091
 		/// <summary>
 		/// The title is cut or zero-padded to 16 bytes in the system ANSI encoding. The copy length
 		/// then comes from GetWordCount, which treats a byte of 128 or more as the first of a
-		/// two-byte character.
+		/// two-byte character and leaves out one cut at the 16th byte.
 		/// </summary>
 		public void SetTitle(int DeviceID, string Title)
 		{
@@ -2038,8 +2057,8 @@ namespace Comm6091
 
 		/// <summary>
 		/// Returns how many bytes of data make up the leading characters, up to LimitLen. A byte of
-		/// 128 or more counts as the first of a two-byte pair. "AB" followed by one two-byte
-		/// character gives 4.
+		/// 128 or more counts as the first of a two-byte pair, which is left out when it doesn't fit
+		/// whole. "AB" followed by one two-byte character gives 4.
 		/// </summary>
 		private int GetWordCount(byte[] data, int LimitLen)
 		{
@@ -2054,6 +2073,8 @@ namespace Comm6091
 				}
 				else
 				{
+					if (wLen + 2 > LimitLen)
+						break;
 					wLen += 2;
 					i ++;
 					continue;
@@ -2443,14 +2464,14 @@ namespace Comm6091
 			string User2 = (User == null ? "" : User);
 			string Password2 = (Password == null ? "" : Password);
 			string Tempx = "";
-			Tempx = (APN.Length > 64 ? APN.Substring(0, 64) : APN);
+			Tempx = (APN.Length > 64 ? APN.Substring(0, 64) : APN).ToUpper();
 			Tempx = "\"" + Tempx + "\"" + "," +
 			        "\"" + (User2.Length > 30 ? User2.Substring(0, 30) : User2) + "\"" + "," +
 			        "\"" + (Password2.Length > 30 ? Password2.Substring(0, 30) : Password2) + "\"" + "\0";
 
-			// The whole quoted string is upper-cased, user name and password included. APN is cut
-			// to 64 characters and user and password to 30 before that.
-			byte[] APN1 = ToByteArray(Tempx.ToUpper());
+			// APN is cut to 64 characters and upper-cased as in its own line; user and password are
+			// cut to 30 and sent as given.
+			byte[] APN1 = ToByteArray(Tempx);
 
 			byte[] APNPhy = new byte[288];
 			Array.Copy(HostName2, APNPhy, HostName2.Length > 79 ? 79 : HostName2.Length);
@@ -2518,8 +2539,8 @@ namespace Comm6091
 		{
 			ArrayList ar = new ArrayList();
 			int i;
-			// Stops one short of the end so dat[i + 1] stays in range; the last byte is handled
-			// after the loop.
+			// Stops one short of the end so dat[i + 1] stays in range; the last byte is added after
+			// the loop unless an escape pair took it.
 			for (i = 0; i < dat.Length - 1; i++)
 			{
 				if (dat[i] == 0x7e && dat[i + 1] == 0x5e)
@@ -2538,12 +2559,9 @@ namespace Comm6091
 				}
 			}
 
-			if (dat[dat.Length - 2] != 0x72)
+			if (i == dat.Length - 1)
 			{
-				if ((dat[dat.Length - 1] != 0x5e) || (dat[dat.Length - 1] != 0x5d))
-				{
-					ar.Add(dat[dat.Length - 1]);
-				}
+				ar.Add(dat[dat.Length - 1]);
 			}
 
 			byte[] mm = new byte[ar.Count];
@@ -2993,7 +3011,7 @@ namespace Comm6091
 			{
 				try
 				{
-					System.Text.Encoding.GetEncoding(m_CodePage);
+					System.Text.Encoding.GetEncoding(value);
 					m_CodePage = value;
 				}
 				catch (System.Exception exp)
@@ -3357,7 +3375,7 @@ namespace Comm6091
 		/// <summary>
 		/// Polling path. Whatever is waiting is appended to recBuf at recIndex, and both port
 		/// buffers are cleared on every tick. Once recBuf holds two 0x7F flags, byte 3 decides what
-		/// happens. recIndex isn't reset here.
+		/// happens.
 		/// </summary>
 		private void timer4_Tick(object sender, EventArgs e)
 		{
@@ -3380,9 +3398,12 @@ namespace Comm6091
 
 					if (this.IsPackage() == 2)
 					{
-						// A nonzero byte 3 gets a fixed 5-byte reply and raises no event. A zero
-						// byte 3 is handed to serialPort1_DataReceived.
-						if (recBuf[3] != 0)
+						// The package is taken, so recBuf starts over. A nonzero byte 3 gets a
+						// fixed 5-byte reply and raises no event. A zero byte 3 is handed to
+						// serialPort1_DataReceived.
+						byte result = recBuf[3];
+						ZeroBuff();
+						if (result != 0)
 						{
 							serialPort1.Write(new byte[] {0x7f, 0x00, 0x00, 0x7f, 0x7f}, 0, 5);
 							return;

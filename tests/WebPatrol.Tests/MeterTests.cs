@@ -139,6 +139,23 @@ public class MeterTests
             Assert.Equal(300, m.Ask<GetDeviceIDEventargs>(h => m.Comm.OnGetDeviceID += (s, e) => h(e), m.Comm.GetDeviceID).DeviceID);
             Assert.Equal(1, retries);
         }
+        // A meter that always garbles, and one that garbles once and then falls silent, each get
+        // RetryTimes resends and then OnTimeOut.
+        foreach (string options in new[] { "--noise 1000", "--noise 1 --mute 1" })
+        {
+            using (Meter m = new Meter(options).Open())
+            {
+                m.Comm.TimeOut = 200;
+                m.Comm.RetryTimes = 2;
+                List<int> retries = new List<int>();
+                bool timedOut = false;
+                m.Comm.OnRetrying += (s, n) => retries.Add(n);
+                m.Comm.OnTimeOut += s => timedOut = true;
+                m.Comm.Version(300);
+                m.Pump(() => timedOut);
+                Assert.Equal(new[] { 1, 2 }, retries);
+            }
+        }
     }
 
     [Fact]

@@ -45,7 +45,7 @@ public class RouteLoadingTests
     {
         using (Meter m = new Meter().Open())
         {
-            Assert.Equal(0, m.Ask<SetTitleEventArgs>(h => m.Comm.OnSetTitle += (s, e) => h(e), () => m.Comm.SetTitle(300, "Night round, east wing")).Result);
+            Assert.Equal(0, m.Ask<SetTitleEventArgs>(h => m.Comm.OnSetTitle += (s, e) => h(e), () => m.Comm.SetTitle(300, "Night round, ea\u00e9 wing")).Result);
 
             CPatrolManInfo man = new CPatrolManInfo("Li Wei Long Name", "1A2B");
             man.SetFingerCheck(2, 3, 10, 11);
@@ -63,7 +63,8 @@ public class RouteLoadingTests
             Assert.Equal(0, m.Ask<SetUnitTableEventArgs>(h => m.Comm.OnSetUnitTable += (s, e) => h(e), () => m.Comm.SetUnitTable(300, 1, "kPa")).Result);
 
             var held = m.State();
-            Assert.Equal("Night round, eas", held["title"]);
+            // The 16th byte starts a two-byte character, which is left out whole.
+            Assert.Equal("Night round, ea", held["title"]);
             Assert.Equal("Li Wei Lon|00001A2B|1,3,10,65535", held["user.2"]);
             Assert.Equal("2", held["current_user"]);
             Assert.Equal("Gate A|0000012C|1|N:1:4:12.5:-3.25:100 L:0:5:1,2:1", held["spot.0"]);
@@ -78,7 +79,8 @@ public class RouteLoadingTests
     {
         byte[] first = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
         byte[] second = Enumerable.Range(0, 256).Select(i => (byte)(255 - i)).ToArray();
-        using (Meter m = new Meter().Open())
+        // A template's reply takes longer than the control's first wait at its 115200 baud.
+        using (Meter m = new Meter("--baud 115200").Open())
         {
             Func<int, byte[], int> write = (slot, data) => m.Ask<WriteFingermarkInfoEventArgs>(h => m.Comm.OnWriteFingermarkInfo += (s, e) => h(e), () => m.Comm.WriteFingermarkLib(300, slot, data)).m_Result;
             Func<int[]> list = () => m.Ask<GetFingermarkLibStateEventArgs>(h => m.Comm.OnGetFingermarkLibState += (s, e) => h(e), () => m.Comm.GetFingerMarkLibState(300)).FingerIndexList;
@@ -122,9 +124,9 @@ public class RouteLoadingTests
             var held = m.State();
             Assert.Equal(new[] { "AT+HDNSGETIP=\"PATROL.EXAMPLE.COM\"", ",9000", "CMNET" }, new[] { held["gprs.host"], held["gprs.port"], held["gprs.apn"] });
 
-            Assert.Equal(0, set(() => m.Comm.SetGPRS2(300, "gprs.example.org", "9008", "cmwap", "guard", "secret")));
+            Assert.Equal(0, set(() => m.Comm.SetGPRS2(300, "gprs.example.org", "9008", "cmwap", "Guard", "s3Cret")));
             held = m.State();
-            Assert.Equal(new[] { "AT+HDNSGETIP=\"GPRS.EXAMPLE.ORG\"", ",9008", "CMWAP", "\"CMWAP\",\"GUARD\",\"SECRET\"" },
+            Assert.Equal(new[] { "AT+HDNSGETIP=\"GPRS.EXAMPLE.ORG\"", ",9008", "CMWAP", "\"CMWAP\",\"Guard\",\"s3Cret\"" },
                 new[] { held["gprs.host"], held["gprs.port"], held["gprs.apn"], held["gprs.login"] });
         }
     }
