@@ -27,6 +27,7 @@ namespace WebPatrolServer
         public bool NoCheck = false;
         public bool For3G = false;
         public ListBox infoBox;
+        private static readonly object SaveLock = new object();
 
         public void RequestStop()
         {
@@ -42,13 +43,16 @@ namespace WebPatrolServer
                 ci.ClientSocket = clientSock;
                 ci.fromIP = clientSock.RemoteEndPoint;
                 ci.LoginTime = DateTime.Now;
-                clients.Add(ci);
-                for (int i = clients.Count - 1; i >= 0; i--)
+                lock (clients)
                 {
-                    if (clients[i].ClientSocket.Connected == false)
+                    clients.Add(ci);
+                    for (int i = clients.Count - 1; i >= 0; i--)
                     {
-                        clients[i].ClientSocket.Disconnect(true);
-                        clients.Remove(clients[i]);
+                        if (clients[i].ClientSocket.Connected == false)
+                        {
+                            clients[i].ClientSocket.Close();
+                            clients.Remove(clients[i]);
+                        }
                     }
                 }
 
@@ -57,7 +61,8 @@ namespace WebPatrolServer
                 e.RemoteEndPoint = clientSock.RemoteEndPoint;
                 e.SetBuffer(new byte[1000], 0, 1000);
                 e.Completed += new EventHandler<SocketAsyncEventArgs>(args_Completed);
-                clientSock.ReceiveAsync(e);
+                if (!clientSock.ReceiveAsync(e))
+                    args_Completed(clientSock, e);
             }
         }
 
@@ -115,8 +120,14 @@ namespace WebPatrolServer
                 else if (flag == 1 && data[k] == 0x7F)
                 {
                     lst.Add(data[k]);
+                    flag = 2;
                     break;
                 }
+            }
+            if (k < data.Length && flag == 1 && data[k] == 0x7F)
+            {
+                flag = 2;
+                lst.Add(data[k]);
             }
             Check_Value = 0;
             if (lst.Count > 3)
@@ -125,11 +136,6 @@ namespace WebPatrolServer
                 {
                     Check_Value += lst[i];
                 }
-            }
-            if (k < data.Length && flag == 1 && data[k] == 0x7F)
-            {
-                flag = 2;
-                lst.Add(data[k]);
             }
             if (lst.Count > 3)
             {
@@ -215,7 +221,6 @@ namespace WebPatrolServer
                     {
                         receivestr = BitConverter.ToString(data).Replace("-", " ");
                     }
-                    Result = 0;
                     long RouteID = 0;
                     if (For3G && rcdata.Length > 0)
                     {
@@ -240,10 +245,9 @@ namespace WebPatrolServer
                         byte[] rcv3G = { 0x49, 0x6E, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
                         client.Send(rcv3G);
                         ShowInfo("Send ok");
-                        return;
                         #endregion
                     }
-                    if (rcdata.Length > 6)      //data is valid
+                    else if (rcdata.Length > 6 && Result == 0)      //data is valid
                     {
                         if (NoCheck)            //Test mode
                         {
@@ -271,10 +275,9 @@ namespace WebPatrolServer
                                 client.Send(rcv);
                                 ShowInfo("Send ok");
                             }
-                            return;
                             #endregion
                         }
-                        if (rcdata.Length >= 180)
+                        else if (rcdata.Length >= 180)
                         {
                             int DeviceID = rcdata[1] * 256 + rcdata[2];
                             ShowInfo("Device ID: " + DeviceID);
@@ -285,6 +288,8 @@ namespace WebPatrolServer
                             if (ret < 0)
                             {
                                 ShowInfo("Save data error:" + ret);
+                                if (!client.ReceiveAsync(e))
+                                    args_Completed(client, e);
                                 return;
                             }
                             ShowInfo("Saved");
@@ -405,7 +410,7 @@ namespace WebPatrolServer
                             {
                                 #region Alarm
                                 ShowInfo("Alarm...");
-                                long SpotCard0 = data[10] << 24 | data[11] << 16 | data[12] << 8 | data[13];
+                                long SpotCard0 = rcdata[10] << 24 | rcdata[11] << 16 | rcdata[12] << 8 | rcdata[13];
                                 string SCard0 = SpotCard0.ToString("x").ToUpper();
                                 if (SCard0.Length > 8)
                                 {
@@ -415,7 +420,7 @@ namespace WebPatrolServer
                                 {
                                     SCard0 = new string('0', 8 - SCard0.Length) + SCard0;
                                 }
-                                long SpotCard = data[18] << 24 | data[19] << 16 | data[20] << 8 | data[21];
+                                long SpotCard = rcdata[18] << 24 | rcdata[19] << 16 | rcdata[20] << 8 | rcdata[21];
                                 string SCard = SpotCard.ToString("x").ToUpper();
                                 if (SCard.Length > 8)
                                 {
@@ -426,12 +431,12 @@ namespace WebPatrolServer
                                     SCard = new string('0', 8 - SCard.Length) + SCard;
                                 }
 
-                                int yy = data[22];
-                                int MM = data[23];
-                                int dd = data[24];
-                                int hh = data[25];
-                                int mm = data[26];
-                                int ss = data[27];
+                                int yy = rcdata[22];
+                                int MM = rcdata[23];
+                                int dd = rcdata[24];
+                                int hh = rcdata[25];
+                                int mm = rcdata[26];
+                                int ss = rcdata[27];
                                 bool IsValidTime = false;
                                 DateTime alarmTime;
                                 IsValidTime = DateTime.TryParse(string.Format("20{0}-{1}-{2} {3}:{4}:{5}", yy, MM, dd, hh, mm, ss), out alarmTime);
@@ -534,16 +539,20 @@ namespace WebPatrolServer
                         list.Invoke(dg);
                     }
 
-                    client.ReceiveAsync(e);
+                    if (!client.ReceiveAsync(e))
+                        args_Completed(client, e);
                 }
                 else
                 {
-                    foreach (var i in clients)
+                    lock (clients)
                     {
-                        if (i.ClientSocket == client)
+                        foreach (var i in clients)
                         {
-                            clients.Remove(i);
-                            break;
+                            if (i.ClientSocket == client)
+                            {
+                                clients.Remove(i);
+                                break;
+                            }
                         }
                     }
                     client.LingerState = new LingerOption(false, 0);
@@ -606,6 +615,7 @@ namespace WebPatrolServer
             }
             catch (Exception ex)
             {
+                ret = -1;
                 ShowInfo("Err:" + ex.Message);
             }
             return ret;
@@ -858,6 +868,8 @@ namespace WebPatrolServer
                 reIdentitied = false;
                 try
                 {
+                    // One record at a time: a new ID is the highest one plus 1.
+                    lock (SaveLock)
                     using (SqlConnection cnn = new SqlConnection())
                     {
 
@@ -1268,7 +1280,7 @@ namespace WebPatrolServer
             }
             catch (Exception ex)
             {
-                MessageBox.Show(ex.Message);
+                ShowInfo("Err:" + ex.Message);
                 ret = 0;
             }
             finally

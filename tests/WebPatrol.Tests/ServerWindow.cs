@@ -55,10 +55,10 @@ sealed class ServerWindow : IDisposable
         return c;
     }
 
-    /// <summary>Sends bytes on a new connection and reads the reply of the given length.</summary>
-    public byte[] Send(byte[] data, int replyLength)
+    /// <summary>Sends bytes on the given connection, or a new one, and reads the reply of the given length.</summary>
+    public byte[] Send(byte[] data, int replyLength, TcpClient c = null)
     {
-        TcpClient c = Connect();
+        c = c ?? Connect();
         c.GetStream().Write(data, 0, data.Length);
         byte[] reply = new byte[replyLength];
         for (int got = 0; got < replyLength; )

@@ -71,6 +71,7 @@ public class WebPatrolServerTests
     public void AlarmIsStoredAsEventTypeOne()
     {
         byte[] alarm = new byte[174];
+        alarm[3] = 0x7F;  // escaped in the frame, ahead of the cards and the time
         PatrolRecord.PutUInt(alarm, 4, 0x1F4);
         PatrolRecord.PutUInt(alarm, 12, 0x12C);
         new byte[] { 24, 5, 6, 7, 8, 9 }.CopyTo(alarm, 16);
@@ -113,8 +114,11 @@ public class WebPatrolServerTests
         byte[] frame = RecordFrame(300);
         using (ServerWindow w = Start(for3G: true))
         {
-            Assert.Equal(new byte[] { 0x49, 0x6E, 0, 0, 0, 0, 0, 0 }, w.Send(frame, 8));
+            var meter = w.Connect();
+            Assert.Equal(new byte[] { 0x49, 0x6E, 0, 0, 0, 0, 0, 0 }, w.Send(frame, 8, meter));
             Assert.Equal(BitConverter.ToString(frame).Replace("-", " "), w.WaitForRows(1)[0][0]);
+            // The connection is read on: a second frame is answered too.
+            Assert.Equal(new byte[] { 0x49, 0x6E, 0, 0, 0, 0, 0, 0 }, w.Send(frame, 8, meter));
         }
         Assert.Equal(0, db.Count("rcData") + db.Count("Origin"));
     }
@@ -135,5 +139,23 @@ public class WebPatrolServerTests
             ServerWindow.WaitFor(w.ClientCount, n => n == 0, "the client to leave");
         }
         Assert.Equal(0, db.Count("Origin"));
+    }
+
+    [Fact]
+    public void ConnectionResetBeforeTheReplyLeavesTheServerAccepting()
+    {
+        using (ServerWindow w = Start())
+        {
+            // The alarm's reply goes out after its row and a pause; the meter resets first, so the
+            // reply fails and the server closes that connection.
+            var meter = w.Connect();
+            byte[] alarm = ServerWindow.Frame(301, 69, new byte[174]);
+            meter.GetStream().Write(alarm, 0, alarm.Length);
+            Assert.Equal("Warning", w.WaitForRows(1)[0][0]);
+            meter.Client.LingerState = new System.Net.Sockets.LingerOption(true, 0);
+            meter.Close();
+            Assert.StartsWith("Error:", w.WaitForRows(2)[1][0]);
+            Assert.Equal(11, w.Send(ServerWindow.Frame(300, 34, new byte[174]), 11).Length);
+        }
     }
 }
