@@ -11,7 +11,9 @@ then any data). The first line printed is "listening on 127.0.0.1:PORT".
 
 It answers PRELOGIN (no encryption), accepts any LOGIN7, runs SQL batches and sp_executesql
 RPCs on SQLite with their parameters bound by name, and answers rows, row counts, or an ERROR
-token that makes SqlClient throw SqlException. Each connection runs on its own thread.
+token that makes SqlClient throw SqlException. Each connection runs on its own thread. A
+transaction (SqlTransaction's begin, commit and rollback) holds the database for its connection
+until it ends, or until that connection closes, which rolls it back.
 """
 import os
 import socket
@@ -20,7 +22,8 @@ import struct
 import sys
 import threading
 
-SQLBATCH, RPC, ATTENTION, LOGIN7, PRELOGIN, REPLY = 1, 3, 6, 16, 18, 4
+SQLBATCH, RPC, ATTENTION, LOGIN7, PRELOGIN, REPLY, TRANSACTION = 1, 3, 6, 16, 18, 4, 14
+BEGIN, COMMIT, ROLLBACK = 5, 7, 8  # transaction manager requests
 DONE, DONEPROC, DONEINPROC = 0xFD, 0xFE, 0xFF
 DONE_MORE, DONE_ERROR, DONE_COUNT, DONE_ATTN = 0x01, 0x02, 0x10, 0x20
 INTN, FLTN, BITN = 0x26, 0x6D, 0x68
@@ -30,7 +33,8 @@ PACKET_SIZE = 4096
 SHORT_MAX = 8000  # longer values travel as PLP chunks
 
 db = None
-db_lock = threading.Lock()
+db_lock = threading.RLock()
+DESCRIPTOR = struct.pack("<Q", 1)  # the one transaction a connection can have open
 
 
 class Reader:
@@ -215,6 +219,28 @@ def rpc(msg):
     return execute(params[0][1], {name[1:]: v for name, v in params[2:]}, True)
 
 
+def transaction(msg, open_transactions):
+    """Begins, commits or rolls back the connection's transaction; begin waits for the database."""
+    r = Reader(msg)
+    r.skip_all_headers()
+    request = r.u16()
+    if request == BEGIN and not open_transactions:
+        db_lock.acquire()
+        db.execute("BEGIN")
+        open_transactions.append(DESCRIPTOR)
+        return token(0xE3, bytes([8, 8]) + DESCRIPTOR + b"\x00") + done(DONE, 0)
+    if request in (COMMIT, ROLLBACK) and open_transactions:
+        end_transaction(open_transactions, "COMMIT" if request == COMMIT else "ROLLBACK")
+        return token(0xE3, bytes([9 if request == COMMIT else 10, 0, 8]) + DESCRIPTOR) + done(DONE, 0)
+    return error("transaction request %d is not served here" % request) + done(DONE, DONE_ERROR)
+
+
+def end_transaction(open_transactions, sql):
+    db.execute(sql)
+    open_transactions.pop()
+    db_lock.release()
+
+
 def prelogin():
     options = [(0, bytes([15, 0, 0x07, 0xD0, 0, 0])), (1, b"\x02"), (2, b"\x00"), (3, b""), (4, b"\x00")]
     head, body = bytearray(), bytearray()
@@ -271,8 +297,9 @@ def send(conn, data):
 
 
 def serve(conn):
+    open_transactions = []
     handlers = {PRELOGIN: lambda m: prelogin(), LOGIN7: login, SQLBATCH: sql_batch, RPC: rpc,
-                ATTENTION: lambda m: done(DONE, DONE_ATTN)}
+                ATTENTION: lambda m: done(DONE, DONE_ATTN), TRANSACTION: lambda m: transaction(m, open_transactions)}
     try:
         while True:
             kind, msg = read_message(conn)
@@ -286,6 +313,8 @@ def serve(conn):
     except OSError:
         pass
     finally:
+        if open_transactions:
+            end_transaction(open_transactions, "ROLLBACK")
         conn.close()
 
 

@@ -328,7 +328,7 @@ namespace WebPatrolServer
                                     {
                                         pp.ShowBalloonTip(300, "Data Receive", "Patrol Record Received", ToolTipIcon.Info);
                                     };
-                                    dg1();
+                                    list.Invoke(dg1);
                                     if (ret2 >= 0)
                                     {
                                         dgHandler dg = delegate()
@@ -1119,7 +1119,7 @@ namespace WebPatrolServer
             yy += 2000;
             yy0 = yy;
             mm0 = Data[19];
-            if (mm0 < 0 || mm0 > 12)
+            if (mm0 < 1 || mm0 > 12)
             {
                 mm = (byte)1;
             }
@@ -1128,7 +1128,7 @@ namespace WebPatrolServer
                 mm = mm0;
             }
             dd0 = Data[20];
-            if (dd0 < 0 || dd0 > 31)
+            if (dd0 < 1 || dd0 > 31)
             {
                 dd = (byte)1;
             }

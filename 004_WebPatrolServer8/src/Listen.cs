@@ -56,21 +56,24 @@ namespace WebPatrolServer8
 				ci.ClientSocket = client;
 				ci.fromIP = client.RemoteEndPoint;
 				ci.LoginTime = DateTime.Now;
-				clients.Add(ci);
-
-				for (int i = clients.Count - 1; i >= 0; i--)
+				lock (clients)
 				{
-					if (!clients[i].ClientSocket.Connected)
+					clients.Add(ci);
+
+					for (int i = clients.Count - 1; i >= 0; i--)
 					{
-						clients[i].ClientSocket.Close();
-						clients.Remove(clients[i]);
+						if (!clients[i].ClientSocket.Connected)
+						{
+							clients[i].ClientSocket.Close();
+							clients.Remove(clients[i]);
+						}
 					}
 				}
 
 				SocketAsyncEventArgs args = new SocketAsyncEventArgs();
 				args.UserToken = client;
 				args.RemoteEndPoint = client.RemoteEndPoint;
-				args.SetBuffer(data, 0, 1000);
+				args.SetBuffer(new byte[1000], 0, 1000);
 				args.Completed += new EventHandler<SocketAsyncEventArgs>(args_Completed);
 				if (!client.ReceiveAsync(args))
 					args_Completed(client, args);
@@ -147,6 +150,7 @@ namespace WebPatrolServer8
 				else if (Status == 1 && data[i] == 0x7F)
 				{
 					pack.Add(data[i]);
+					Status = 2;
 					break;
 				}
 				else
@@ -161,8 +165,8 @@ namespace WebPatrolServer8
 
 			if (pack.Count > 3)
 			{
-				p = (pack[pack.Count - 2] << 8) | pack[pack.Count - 1];
-				sumCheck &= 0xffff;
+				p = (pack[pack.Count - 3] << 8) | pack[pack.Count - 2];
+				sumCheck = (sumCheck - pack[pack.Count - 3] - pack[pack.Count - 2]) & 0xffff;
 				Result = 0;
 				if (Status != 2)
 					Result = 1;    //非標准數據包，無0x7F包尾
@@ -186,7 +190,6 @@ namespace WebPatrolServer8
 				int Result = 0;
 				pack = GetPackage(subpack, out Result);
 				string receivestr = BitConverter.ToString(pack);
-				Result = 0;
 				//接收處理
 				if (pack.Length > 6)
 				{
@@ -202,18 +205,24 @@ namespace WebPatrolServer8
 								byte[] vdata = new byte[Math.Min(pack[5], pack.Length - 6)];         //數據正文
 								Array.Copy(pack, 6, vdata, 0, vdata.Length);
 								GenPatrolData(vdata, out cpd);
-								int itemCount = GetItemCount(device, cpd.m_SpotCard);
-								long RouteID = GetRouteID(device);
-								if (RouteID > 0)
+								long RouteID = 0;
+								// One record at a time: the meters share CDatabase.cnn, and a new ID
+								// is the highest one plus 1.
+								lock (CDatabase.cnn)
 								{
-									SaveF1PatrolRecord(device, RouteID, cpd);
+									int itemCount = GetItemCount(device, cpd.m_SpotCard);
+									RouteID = GetRouteID(device);
+									if (RouteID > 0)
+									{
+										SaveF1PatrolRecord(device, RouteID, cpd);
+									}
 								}
 
 								dgHandler sndmsg = delegate
 								{
 									pp.ShowBalloonTip(300, "Data Receive", "Patrol Record Received", ToolTipIcon.Info);
 								};
-								sndmsg.Invoke();
+								list.Invoke(sndmsg);
 
 								dgHandler dg = delegate
 								{
@@ -282,17 +291,21 @@ namespace WebPatrolServer8
 					list.Invoke(dg);
 				}
 
-				client.ReceiveAsync(e);
+				if (!client.ReceiveAsync(e))
+					args_Completed(client, e);
 			}
 			else
 			{
 				//移除连接用户，保证连接数与实际在线人数一致
-				foreach (ClientInfo c in clients)
+				lock (clients)
 				{
-					if (c.ClientSocket == client)
+					foreach (ClientInfo c in clients)
 					{
-						clients.Remove(c);
-						break;
+						if (c.ClientSocket == client)
+						{
+							clients.Remove(c);
+							break;
+						}
 					}
 				}
 
@@ -334,6 +347,11 @@ namespace WebPatrolServer8
 						orgID = GetNewIDEx(cnn,"Origin", "OriginID");
 						if (orgID > 0)
 						{
+							// The record's rows are written in one transaction, so a failure leaves
+							// none of them and the record is stored whole when it comes again.
+							itemCount = GetItemCount(DeviceID, rcs.m_SpotCard);
+							long ReceiveID = GetNewIDEx(CDatabase.cnn, "ReceiveEvent", "ReceiveID");
+							cmd.Transaction = cnn.BeginTransaction();
 							cmd.Parameters.Clear();
 							cmd.CommandText = "INSERT INTO [Origin] ([OriginID], [CardID], [PatrolMan], [Time], [MeterID], [RouteID], isAgent, Comments) VALUES (@OriginID, @CardID, @PatrolMan, @Time, @MeterID, @RouteID, @isAgent, @Comments)";
 							cmd.Parameters.AddWithValue("@OriginID", orgID);
@@ -345,7 +363,6 @@ namespace WebPatrolServer8
 							cmd.Parameters.AddWithValue("@isAgent", rcs.m_Agent);
 							cmd.Parameters.AddWithValue("@Comments", rcs.m_Description ?? "");
 							cmd.ExecuteNonQuery();
-							itemCount = GetItemCount(DeviceID, rcs.m_SpotCard);
 							cds = rcs.m_ItemData.ToArray();
 							for (int i = 0; i < itemCount && i < cds.Length; i++)
 							{
@@ -356,7 +373,6 @@ namespace WebPatrolServer8
 								cmd.Parameters.AddWithValue("@PatrolData", cds[i].Value);
 								cmd.ExecuteNonQuery();
 							}
-							long ReceiveID = GetNewIDEx(CDatabase.cnn, "ReceiveEvent", "ReceiveID");
 							cmd.Parameters.Clear();
 							cmd.CommandText = "Insert Into ReceiveEvent (ReceiveID, ReceiveTime, OriginID, DeviceID) Values (@ReceiveID, @ReceiveTime, @OriginID, @DeviceID)";
 							cmd.Parameters.AddWithValue("@ReceiveID", ReceiveID);
@@ -364,6 +380,8 @@ namespace WebPatrolServer8
 							cmd.Parameters.AddWithValue("@OriginID", orgID);
 							cmd.Parameters.AddWithValue("@DeviceID", DeviceID);
 							cmd.ExecuteNonQuery();
+							cmd.Transaction.Commit();
+							nError = 0;
 						}
 						else
 						{
@@ -383,6 +401,9 @@ namespace WebPatrolServer8
 			}
 			finally
 			{
+				// Disposing a transaction that wasn't committed rolls it back.
+				if (cmd.Transaction != null)
+					cmd.Transaction.Dispose();
 				cmd.Dispose();
 			}
 
@@ -529,12 +550,12 @@ namespace WebPatrolServer8
 			iYear += 2000;
 			iOrgYear = iYear;
 			iOrgMonth = Data[19];
-			if ((iOrgMonth < 0) || (iOrgMonth > 12))
+			if ((iOrgMonth < 1) || (iOrgMonth > 12))
 				iMonth = 1;
 			else
 				iMonth = iOrgMonth;
 			iOrgDay = Data[20];
-			if ((iOrgDay < 0) || (iOrgDay > 31))
+			if ((iOrgDay < 1) || (iOrgDay > 31))
 				iDay = 1;
 			else
 				iDay = iOrgDay;
@@ -667,7 +688,7 @@ namespace WebPatrolServer8
 			}
 			catch (Exception ex)
 			{
-				MessageBox.Show(ex.Message);
+				list.Invoke(new dgHandler(delegate { pp.ShowBalloonTip(300, "", ex.Message, ToolTipIcon.Error); }));
 				nCount = 0;
 			}
 			finally
