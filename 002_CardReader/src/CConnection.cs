@@ -200,10 +200,10 @@ namespace CardReader
 
 		public string GetSqlConnection(string sFileName)
 		{
-			// The returned OLE DB string is discarded; the call runs only to fill the fields read
-			// below. If loading fails early, those fields keep their previous values, which may be
-			// empty.
-			getConnectionEx(sFileName);
+			// The OLE DB string itself isn't used; reading it fills the fields read below. A file
+			// that is missing, can't be read or lacks a field gives "", as getConnectionEx does.
+			if (getConnectionEx(sFileName) == "")
+				return "";
 			return "Data Source="+m_Server+";Initial Catalog="+m_Database+";User ID="+m_Account+" ;Password="+m_Password;
 		}
 
