@@ -113,19 +113,24 @@ public class MeterTests
     }
 
     [Fact]
-    public void SilentMeterIsRetriedThenTimesOut()
+    public void SilentOrGarblingMeterIsRetriedThenTimesOut()
     {
-        using (Meter m = new Meter().Open())
+        // A meter that doesn't answer (the frame is for another ID), one that always garbles, and
+        // one that garbles once and then falls silent: each gets RetryTimes resends, then OnTimeOut.
+        foreach (var meter in new[] { Tuple.Create("", 301), Tuple.Create("--noise 1000", 300), Tuple.Create("--noise 1 --mute 1", 300) })
         {
-            m.Comm.TimeOut = 200;
-            m.Comm.RetryTimes = 2;
-            List<int> retries = new List<int>();
-            bool timedOut = false;
-            m.Comm.OnRetrying += (s, n) => retries.Add(n);
-            m.Comm.OnTimeOut += s => timedOut = true;
-            m.Comm.Version(301);
-            m.Pump(() => timedOut);
-            Assert.Equal(new[] { 1, 2 }, retries);
+            using (Meter m = new Meter(meter.Item1).Open())
+            {
+                m.Comm.TimeOut = 200;
+                m.Comm.RetryTimes = 2;
+                List<int> retries = new List<int>();
+                bool timedOut = false;
+                m.Comm.OnRetrying += (s, n) => retries.Add(n);
+                m.Comm.OnTimeOut += s => timedOut = true;
+                m.Comm.Version(meter.Item2);
+                m.Pump(() => timedOut);
+                Assert.Equal(new[] { 1, 2 }, retries);
+            }
         }
     }
 
@@ -138,23 +143,6 @@ public class MeterTests
             m.Comm.OnRetrying += (s, n) => retries++;
             Assert.Equal(300, m.Ask<GetDeviceIDEventargs>(h => m.Comm.OnGetDeviceID += (s, e) => h(e), m.Comm.GetDeviceID).DeviceID);
             Assert.Equal(1, retries);
-        }
-        // A meter that always garbles, and one that garbles once and then falls silent, each get
-        // RetryTimes resends and then OnTimeOut.
-        foreach (string options in new[] { "--noise 1000", "--noise 1 --mute 1" })
-        {
-            using (Meter m = new Meter(options).Open())
-            {
-                m.Comm.TimeOut = 200;
-                m.Comm.RetryTimes = 2;
-                List<int> retries = new List<int>();
-                bool timedOut = false;
-                m.Comm.OnRetrying += (s, n) => retries.Add(n);
-                m.Comm.OnTimeOut += s => timedOut = true;
-                m.Comm.Version(300);
-                m.Pump(() => timedOut);
-                Assert.Equal(new[] { 1, 2 }, retries);
-            }
         }
     }
 
