@@ -38,7 +38,7 @@ namespace Comm6091
 
 		/// <summary>
 		/// m_TimeOut is the reply wait in ms, used by BeginTimeOut() and by every resend.
-		/// m_RetryTimes is how many resends timer1_Tick makes before raising OnTimeOut.
+		/// m_RetryTimes is how many resends, on a time-out or a garbled reply, come before OnTimeOut.
 		/// </summary>
 		private int m_TimeOut = 1000;
 		private int m_RetryTimes = 3;
