@@ -95,7 +95,7 @@ namespace Comm6091
         /// </summary>
         private void GenValue(int ValueType, Double Value)
         {
-            int tmp1 = 1;
+            int sign = 1;
 
             // Values outside the supported range are clamped before they are split.
             if (Value > 99999999.9999D)
@@ -108,21 +108,21 @@ namespace Comm6091
             }
             if (Value < 0)
             {
-                tmp1 = -1;
+                sign = -1;
             }
             else
             {
-                tmp1 = 1;
+                sign = 1;
             }
-            Double tmp2 = Math.Abs(Value);
-            UInt32 tmp3 = (UInt32)tmp2;
-            Int16 tmp4 = (Int16)((tmp2 * _Digital) - (Math.Abs((long)tmp3) * _Digital));
-            bLimit[ValueType] = tmp3;
-            if (tmp1 < 0)
+            Double absValue = Math.Abs(Value);
+            UInt32 wholePart = (UInt32)absValue;
+            Int16 fraction = (Int16)((absValue * _Digital) - (Math.Abs((long)wholePart) * _Digital));
+            bLimit[ValueType] = wholePart;
+            if (sign < 0)
             {
                 // When the whole part is 0 there is no sign to encode, so a negative value is
                 // marked by setting only the high bit. For example, -0.5 stores 0x80000000.
-                if (tmp3 == 0)
+                if (wholePart == 0)
                 {
                     bLimit[ValueType] = bLimit[ValueType] | 0x80000000;
                 }
@@ -130,12 +130,12 @@ namespace Comm6091
                 {
                     // A negative value with a nonzero whole part is stored in two's complement.
                     // For example, -3.25 stores bLimit as -3 and the fraction 2500.
-                    bLimit[ValueType] = (~(UInt32)tmp2) + 1;
+                    bLimit[ValueType] = (~(UInt32)absValue) + 1;
                 }
             }
-            bOrder[ValueType << 1] = (byte)(tmp4 >> 8);
+            bOrder[ValueType << 1] = (byte)(fraction >> 8);
 
-            bOrder[(ValueType << 1) + 1] = (byte)(tmp4 & 0xff);
+            bOrder[(ValueType << 1) + 1] = (byte)(fraction & 0xff);
 
 
         }
@@ -146,13 +146,13 @@ namespace Comm6091
         private Double GetValue(int ValueType)
         {
             Int32 tmpLimit = (Int32)bLimit[ValueType];
-            Double Value = (tmpLimit == Int32.MinValue) ? 0D : (Double)tmpLimit;
-            Double Value1 = (Double)(((Int32)(bOrder[ValueType << 1]) << 8) + bOrder[(ValueType << 1) | 1]);
+            Double Value = (tmpLimit == Int32.MinValue) ? 0D : tmpLimit;
+            Double fraction = (bOrder[ValueType << 1] << 8) + bOrder[(ValueType << 1) | 1];
             if (tmpLimit < 0)
             {
-                Value1 = -Value1;
+                fraction = -fraction;
             }
-            Value += Value1 / _Digital;
+            Value += fraction / _Digital;
             return Value;
 
         }

@@ -131,7 +131,6 @@ namespace Comm6091
             int idx = 24;
             int j = 0;
             double tmpResult = 0;
-            int divsion = 0;
             bool isLogicType = false;
 
             // Parses 15 blocks. Bytes 0 to 1 give a nonzero value for a logic item, and bytes 2 to
@@ -162,16 +161,7 @@ namespace Comm6091
                     // Int32.MinValue with 5000 gives -0.5.
                     tmp = (Data[idx + 4] << 24) + (Data[idx + 5] << 16) + (Data[idx + 6] << 8) + Data[idx + 7];
                     tmpResult = (Data[idx + 8] << 8) + Data[idx + 9];
-                    switch (tmpResult.ToString().Length)
-                    {
-                        case 0: divsion = 10000; break;
-                        case 1: divsion = 10000; break;
-                        case 2: divsion = 10000; break;
-                        case 3: divsion = 10000; break;
-                        case 4: divsion = 10000; break;
-                        default: divsion = 10000; break;
-                    }
-                    tmpResult = tmpResult / divsion;
+                    tmpResult = tmpResult / 10000;
                     if (tmp >= 0)
                     {
                         tmpResult += tmp;

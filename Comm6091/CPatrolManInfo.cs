@@ -8,7 +8,7 @@ namespace Comm6091
     public class CPatrolManInfo
     {
         private String m_Name = "";
-        private String m_CardName = "";
+        private String m_CardID = "";
         /// <summary>
         /// 65535 marks an unused fingerprint slot.
         /// </summary>
@@ -28,7 +28,7 @@ namespace Comm6091
         public CPatrolManInfo(String PersonName, String PersonCardID)
         {
             m_Name = PersonName;
-            m_CardName = PersonCardID;
+            m_CardID = PersonCardID;
         }
         /// <summary>
         /// 巡检人姓名
@@ -51,11 +51,11 @@ namespace Comm6091
         {
             get
             {
-                return m_CardName;
+                return m_CardID;
             }
             set
             {
-                m_CardName = value;
+                m_CardID = value;
             }
         }
         /// <summary>

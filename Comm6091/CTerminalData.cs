@@ -58,18 +58,18 @@ namespace Comm6091
             }
             m_Result = Data[3];
             int FixedLen = 10;
-            int len1 = Data[4] << 8 | Data[5];
-            if (Data.Length < len1 + 9)
+            int byteCount = Data[4] << 8 | Data[5];
+            if (Data.Length < byteCount + 9)
             {
                 if (m_Result == 0)
                     m_Result = -1;
                 return;
             }
-            int ItemCount = len1 / FixedLen;
+            int ItemCount = byteCount / FixedLen;
             //Read Data
             int i = 6;
-            debugData = new byte[len1 + 9];
-            Array.Copy(Data, 0, debugData, 0, len1 + 9);
+            debugData = new byte[byteCount + 9];
+            Array.Copy(Data, 0, debugData, 0, byteCount + 9);
             UInt32 sec = 0;
             CTerminalDataItem itm;
             Byte[] tmpCard = new byte[4];

@@ -129,23 +129,23 @@ namespace Comm6091
             {
                 iHour = iHourTmp;
             }
-            iSecondTmp = Data[22];
-            if (iSecondTmp < 0 || iSecondTmp > 59)
+            iMinuteTmp = Data[22];
+            if (iMinuteTmp < 0 || iMinuteTmp > 59)
             {
                 iMinute = 0;
             }
             else
             {
-                iMinute = iSecondTmp;
+                iMinute = iMinuteTmp;
             }
-            iMinuteTmp = Data[23];
-            if (iMinuteTmp < 0 || iMinuteTmp > 59)
+            iSecondTmp = Data[23];
+            if (iSecondTmp < 0 || iSecondTmp > 59)
             {
                 iSecond = 0;
             }
             else
             {
-                iSecond = iMinuteTmp;
+                iSecond = iSecondTmp;
             }
             // Fields that are each in range can still form an impossible date, such as day 31 of
             // month 4, which makes the constructor throw.
@@ -159,14 +159,13 @@ namespace Comm6091
                 // Falls back to the current time with Result -2, and records the raw bytes in
                 // record order.
                 m_PatrolTime=DateTime.Now;
-                m_Description="Patrol time is error, the origin date is:"+iYearTmp.ToString()+"-"+iMonthTmp.ToString()+"-"+iDayTmp.ToString()+" "+iHourTmp.ToString()+":"+iSecondTmp.ToString()+":"+iMinuteTmp.ToString();
+                m_Description="Patrol time is error, the origin date is:"+iYearTmp.ToString()+"-"+iMonthTmp.ToString()+"-"+iDayTmp.ToString()+" "+iHourTmp.ToString()+":"+iMinuteTmp.ToString()+":"+iSecondTmp.ToString();
                 m_Result=-2;
             }
 
             int index = 24;
             int itemIndex = 0;
             double dblValue =0;
-            int divValue=0;
             bool isLogicItem = false;
             for(;index<174;index+=10)
             {
@@ -193,32 +192,11 @@ namespace Comm6091
                 {
                     // Numeric items hold a signed integer part in bytes 4-7 and a fraction in
                     // ten-thousandths in bytes 8-9.
-                    tempValue = ((int)Data[index + 4] << 24) | ((int)Data[index + 5] << 16) | ((int)Data[index + 6] << 8) | (int)Data[index + 7];
-                    dblValue =((int)Data[index + 8] << 8) | (int)Data[index + 9];
-                    switch (dblValue.ToString().Length)
-                    {
-                        case 0:
-                            divValue = 10000;
-                            break;
-                        case 1:
-                            divValue = 10000;
-                            break;
-                        case 2:
-                            divValue = 10000;
-                            break;
-                        case 3:
-                            divValue = 10000;
-                            break;
-                        case 4:
-                            divValue = 10000;
-                            break;
-                        default:
-                            divValue = 10000;
-                            break;
-                    }
+                    tempValue = (Data[index + 4] << 24) | (Data[index + 5] << 16) | (Data[index + 6] << 8) | Data[index + 7];
+                    dblValue = (Data[index + 8] << 8) | Data[index + 9];
                     // A fraction of 3456 becomes 0.3456, and an integer part of 12 then gives
                     // 12.3456.
-                    dblValue = dblValue / divValue;
+                    dblValue = dblValue / 10000;
                     if (tempValue >= 0)
                     {
                         dblValue += tempValue;

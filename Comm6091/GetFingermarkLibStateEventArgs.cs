@@ -37,31 +37,31 @@ namespace Comm6091
         internal void SetFingerData(Byte[] FingerData)
         {
             int FingerCount = 0;
-            System.Collections.ArrayList tmpRecyle = new System.Collections.ArrayList();
-            int offset = 1;
+            System.Collections.ArrayList usedIndexes = new System.Collections.ArrayList();
+            int mask;
             if (FingerData.Length > 10)
             {
                 FingerCount = Math.Min(FingerData[6] << 8 | FingerData[7], FingerData.Length - 8);
-                Byte gTmpByte = 0;
+                Byte stateByte = 0;
                 for (int i = 0; i < FingerCount; i++)
                 {
-                    gTmpByte = FingerData[8 + i];
-                    offset = 0x80;
-                    if (gTmpByte > 0)
+                    stateByte = FingerData[8 + i];
+                    mask = 0x80;
+                    if (stateByte > 0)
                     {
                         for (int j = 0; j < 8; j++)
                         {
-                            if ((offset & gTmpByte) == offset)
+                            if ((mask & stateByte) == mask)
                             {
-                                tmpRecyle.Add((i + 1) * 8 - j - 1);
+                                usedIndexes.Add((i + 1) * 8 - j - 1);
                             }
-                            offset >>= 1;
+                            mask >>= 1;
                         }
                     }
                 }
             }
-            tmpRecyle.Sort();
-            m_fList = (int[])tmpRecyle.ToArray(typeof(System.Int32));
+            usedIndexes.Sort();
+            m_fList = (int[])usedIndexes.ToArray(typeof(System.Int32));
         }
         /// <summary>
         /// 指纹信息集合
