@@ -46,7 +46,7 @@ namespace Comm6091
 		private int m_CodePage = 936;
 
 		private bool m_PortRemoved = false;
-		private bool m_Opend = false;
+		private bool m_Opened = false;
 
 		/// <summary>
 		/// The one command awaiting a reply: its type and its escaped bytes, which
@@ -104,22 +104,22 @@ namespace Comm6091
 		/// </summary>
 		private int IsPackage()
 		{
-			int bR = 0, bStart = 0;
+			int flagCount = 0;
 			for (int i = 0; i < 1024; i++)
 			{
-				if (bR == 0 && recBuf[i] == 0x7f)
+				if (flagCount == 0 && recBuf[i] == 0x7f)
 				{
-					bR ++;
+					flagCount ++;
 				}
-				else if (bR == 1 && recBuf[i] == 0x7f)
+				else if (flagCount == 1 && recBuf[i] == 0x7f)
 				{
-					bR ++;
+					flagCount ++;
 					break;
 				}
 			}
 
-			if (bR == 2)
-				return bR;
+			if (flagCount == 2)
+				return flagCount;
 			else
 				return 0;
 		}
@@ -931,22 +931,12 @@ namespace Comm6091
 				}
 				serialPort1.DiscardInBuffer();
 
-				byte[] t = new byte[l];
-				System.Array.Copy(dat, t, l);
-
 				timer1.Enabled = false;
-				byte[] data = dat;
-				int bR = 0;
-				for (int i = 0; i < 1024; i++)
-				{
-					if (data[i] == 0x7f)
-						bR ++;
-				}
 
 				// A reply that doesn't start with the 0x7F flag counts as a failed exchange. The
 				// last command is sent again, as one more retry, while m_CurrentRetry is below
 				// RetryTimes; otherwise OnTimeOut is raised and the count starts over.
-				if (data[0] != 0x7f)
+				if (dat[0] != 0x7f)
 				{
 					if (m_CurrentRetry < RetryTimes)
 					{
@@ -1014,40 +1004,40 @@ namespace Comm6091
 
 					case F1CMD.cmdGetVersion:
 					{
-						virOnGetVersion(new GetVersionEventArgs((byte)dat[3], dat[6], dat[7], dat[8]));
+						virOnGetVersion(new GetVersionEventArgs(dat[3], dat[6], dat[7], dat[8]));
 						break;
 					}
 
 					case F1CMD.cmdGetTerminalVersion:
 					{
-						virOnGetTerminalVersion(new GetTerminalVersionEventArgs((byte)dat[3], dat[6], dat[7], dat[8]));
+						virOnGetTerminalVersion(new GetTerminalVersionEventArgs(dat[3], dat[6], dat[7], dat[8]));
 						break;
 					}
 
 					case F1CMD.cmdSetTitle:
 					{
-						virOnSetTitle(new SetTitleEventArgs((int)dat[3]));
+						virOnSetTitle(new SetTitleEventArgs(dat[3]));
 						break;
 					}
 					case F1CMD.cmdGetRecordCount:
 					{
-						GetRecordCountEventArgs e2 = new GetRecordCountEventArgs((int)dat[3]);
+						GetRecordCountEventArgs args = new GetRecordCountEventArgs(dat[3]);
 						// 16-bit count, high byte first: 01 F4 gives 500.
-						e2.RecordCount = (dat[6] << 8 | dat[7]);
-						virOnGetRecordCount(e2);
+						args.RecordCount = (dat[6] << 8 | dat[7]);
+						virOnGetRecordCount(args);
 						break;
 					}
 					case F1CMD.cmdGetTerminalRecordCount:
 					{
-						GetTerminalRecordCountEventArgs e2 = new GetTerminalRecordCountEventArgs((int)dat[3]);
+						GetTerminalRecordCountEventArgs args = new GetTerminalRecordCountEventArgs(dat[3]);
 						// Same count as 32 bits, high byte first: 00 01 86 A0 gives 100000.
-						e2.RecordCount = (dat[6] << 24 | dat[7] << 16 | dat[8] << 8 | dat[9]);
-						virOnGetTerminalRecordCount(e2);
+						args.RecordCount = (dat[6] << 24 | dat[7] << 16 | dat[8] << 8 | dat[9]);
+						virOnGetTerminalRecordCount(args);
 						break;
 					}
 					case F1CMD.cmdGetRecord:
 					{
-						virOnGetRecord(new GetRecordEventArgs((int)dat[3], dat));
+						virOnGetRecord(new GetRecordEventArgs(dat[3], dat));
 						break;
 					}
 					case F1CMD.cmdGetTerminalData:
@@ -1057,86 +1047,85 @@ namespace Comm6091
 					}
 					case F1CMD.cmdClearDeviceData:
 					{
-						virOnClearData(new ClearDataEventArgs((int)dat[3]));
+						virOnClearData(new ClearDataEventArgs(dat[3]));
 						break;
 					}
 					case F1CMD.cmdClearTerminalData:
 					{
-						virOnClearTerminalData(new ClearTerminalDataEventArgs((int)dat[3]));
+						virOnClearTerminalData(new ClearTerminalDataEventArgs(dat[3]));
 						break;
 					}
 
 					case F1CMD.cmdSetUser:
 					{
-						virOnSetUserInfo(new SetUserInfoEventArgs((int)dat[3]));
+						virOnSetUserInfo(new SetUserInfoEventArgs(dat[3]));
 						break;
 					}
 
 					case F1CMD.cmdGetUserInfo:
 					{
-						virOnGetUserInfo(new GetUserInfoEventArgs((int)dat[3], dat));
+						virOnGetUserInfo(new GetUserInfoEventArgs(dat[3], dat));
 						break;
 					}
 
 					case F1CMD.cmdSetSportInfo:
 					{
-						virOnSetSpotInfo(new SetSpotInfoEventArgs((int)dat[3]));
+						virOnSetSpotInfo(new SetSpotInfoEventArgs(dat[3]));
 						break;
 					}
 
 					case F1CMD.cmdGetSpotInfo:
 					{
-						GetSpotInfoEventArgs e9 = new GetSpotInfoEventArgs((int)dat[3]);
-						if (e9.Result == 0)
-							BytesToSpotInfo(e9.SpotInfo, dat);
-						virOnGetSpotInfo(e9);
+						GetSpotInfoEventArgs args = new GetSpotInfoEventArgs(dat[3]);
+						if (args.Result == 0)
+							BytesToSpotInfo(args.SpotInfo, dat);
+						virOnGetSpotInfo(args);
 						break;
 					}
 					case F1CMD.cmdSetDeviceTimer:
 					{
-						virOnSetTimer(new SetDeviceTimerEventArgs((int)dat[3]));
+						virOnSetTimer(new SetDeviceTimerEventArgs(dat[3]));
 						break;
 					}
 					case F1CMD.cmdSetTerminalTimer:
 					{
-						virOnSetTerminalTimer(new SetTerminalTimerEventArgs((int)dat[3]));
+						virOnSetTerminalTimer(new SetTerminalTimerEventArgs(dat[3]));
 						break;
 					}
 					case F1CMD.cmdSetCheckItemsTable:
 					{
-						virOnSetCheckItemTable(new SetCheckItemTableEventArgs((int)dat[3]));
+						virOnSetCheckItemTable(new SetCheckItemTableEventArgs(dat[3]));
 						break;
 					}
 					case F1CMD.cmdSetLogicOption:
 					{
-						virOnSetOptionTable(new SetOptionTableEventArgs((int)dat[3]));
+						virOnSetOptionTable(new SetOptionTableEventArgs(dat[3]));
 						break;
 					}
 					case F1CMD.cmdSetUnitTable:
 					{
-						virOnSetUnitTable(new SetUnitTableEventArgs((int)dat[3]));
+						virOnSetUnitTable(new SetUnitTableEventArgs(dat[3]));
 						break;
 					}
 					case F1CMD.cmdSetCurrentUser:
 					{
-						virOnSetCurrentUser(new SetCurrentUserEventArgs((int)dat[3]));
+						virOnSetCurrentUser(new SetCurrentUserEventArgs(dat[3]));
 						break;
 					}
 					case F1CMD.cmdClearFingerPrint:
 					{
-						virOnClearFingerPrint(new ClearFingerPrintEventArgs((int)dat[3]));
+						virOnClearFingerPrint(new ClearFingerPrintEventArgs(dat[3]));
 						break;
 					}
 					case F1CMD.cmdGetFingermarkState:
 					{
-						GetFingermarkLibStateEventArgs e9 = new GetFingermarkLibStateEventArgs(dat[3]);
-						e9.SetFingerData(dat);
-						virOnGetFingermarkLibState(e9);
+						GetFingermarkLibStateEventArgs args = new GetFingermarkLibStateEventArgs(dat[3]);
+						args.SetFingerData(dat);
+						virOnGetFingermarkLibState(args);
 						break;
 					}
 					case F1CMD.cmdReadFingermarkInfo:
 					{
-						int rst = dat[3];
 						int Sum = CheckSum(dat);
 						// Diagnostic only. It prints the local sum next to the one the reply
 						// carries at bytes 262-263, and a mismatch doesn't stop the event.
@@ -1146,32 +1135,32 @@ namespace Comm6091
 					}
 					case F1CMD.cmdWriteFingermarkInfo:
 					{
-						WriteFingermarkInfoEventArgs e9 = new WriteFingermarkInfoEventArgs();
-						e9.m_Result = (int)dat[3];
-						virOnWriteFingermarkInfo(e9);
+						WriteFingermarkInfoEventArgs args = new WriteFingermarkInfoEventArgs();
+						args.m_Result = dat[3];
+						virOnWriteFingermarkInfo(args);
 						break;
 					}
 
 					case F1CMD.cmdGetRecordEx:
 					{
-						virOnGetRecordEx(new GetRecordExEventArgs((int)dat[3], dat));
+						virOnGetRecordEx(new GetRecordExEventArgs(dat[3], dat));
 						break;
 					}
 
 					case F1CMD.cmdWritePlantInfo:
 					{
-						virOnPlantInfoWrited(new WritePlantInfoEventArgs((int)dat[3]));
+						virOnPlantInfoWrited(new WritePlantInfoEventArgs(dat[3]));
 						break;
 					}
 					case F1CMD.cmdWriteMachineInfo:
 					{
-						virOnWriteMachineInfo(new WriteMachineInfoEventArgs((int)dat[3]));
+						virOnWriteMachineInfo(new WriteMachineInfoEventArgs(dat[3]));
 						break;
 					}
 
 					case F1CMD.cmdSetGPRS:
 					{
-						virOnSetGPRS(new SetGPRSEventArgs((int)dat[3]));
+						virOnSetGPRS(new SetGPRSEventArgs(dat[3]));
 						break;
 					}
 
@@ -1667,7 +1656,7 @@ namespace Comm6091
 		public void GetFingerMarkLibState(int Target)
 		{
 			byte[] _Target = ToByteArray((Int16)Target);
-			byte[] CommandType = {(Byte)0x62}; //98
+			byte[] CommandType = {0x62}; //98
 			byte[] Len = new byte[] {0x00, 0x00};
 			byte[] Reserved = new byte[] {0x00, 0x00};
 			int DataLen = _Target.Length + CommandType.Length + Len.Length + Reserved.Length;
@@ -1882,7 +1871,7 @@ namespace Comm6091
 		private byte[] GetUserInfo(int DeviceID, int Index)
 		{
 			byte[] _DeviceID = ToByteArray((Int16)DeviceID);
-			byte[] CommandType = {(Byte)0x42}; //66
+			byte[] CommandType = {0x42}; //66
 			byte[] Len = {0x00, 0x01};
 			byte[] iIndex = ToByteArray((Byte)Index);
 			byte[] NoData = new byte[] {0x00, 0x00};
@@ -1906,7 +1895,7 @@ namespace Comm6091
 		private byte[] GetSpotInfo(int DeviceID, int Index)
 		{
 			byte[] _DeviceID = ToByteArray((Int16)DeviceID);
-			byte[] CommandType = {(Byte)0x43}; //67
+			byte[] CommandType = {0x43}; //67
 			byte[] Len = {0x00, 0x02};
 			byte[] iIndex = ToByteArray((Int16)Index);
 			byte[] NoData = new byte[] {0x00, 0x00};
@@ -1979,9 +1968,9 @@ namespace Comm6091
 		public void SetCurrentUser(int DeviceID, byte Index)
 		{
 			byte[] _DeviceID = ToByteArray((Int16)DeviceID);
-			byte[] CommandType = {(Byte)0x40}; //64
+			byte[] CommandType = {0x40}; //64
 			byte[] Len = {0x00, 0x01};
-			byte[] iIndex = ToByteArray((Byte)Index);
+			byte[] iIndex = ToByteArray(Index);
 			byte[] NoData = new byte[] {0x00, 0x00};
 			int DataLen = _DeviceID.Length + CommandType.Length + Len.Length + iIndex.Length + NoData.Length;
 			byte[] data2 = CombineBytes(DataLen, _DeviceID, CommandType, Len, iIndex, NoData);
@@ -2003,7 +1992,7 @@ namespace Comm6091
 		public void WriteUserInfo(int DeviceID, int Index, Int16 WithFinger, CPatrolManInfo info)
 		{
 			byte[] _DeviceID = ToByteArray((Int16)DeviceID);
-			byte[] CommandType = {(Byte)0x27}; //39
+			byte[] CommandType = {0x27}; //39
 			byte[] Len = {0x00, 0x1B};
 			byte[] _Index = ToByteArray((byte)Index);
 			byte[] _Name = ToByteArray(info.PatrolManName, 10, (char)0, true);
@@ -2015,23 +2004,23 @@ namespace Comm6091
 			// its first 8 characters. Each digit is reduced to its nibble: '7' (55) gives 7, and
 			// 'A' (65) gives 17 and then 10, so letters must be upper case. Nibble pairs are
 			// packed into the last four of eight bytes: "1A2B" becomes 00 00 00 00 00 00 1A 2B.
-			byte[] w2 = ToByteArray(info.CardID, 8, (char)48, false);
-			for (int i = 0; i < w2.Length; i++)
+			byte[] _Card = ToByteArray(info.CardID, 8, (char)48, false);
+			for (int i = 0; i < _Card.Length; i++)
 			{
-				w2[i] = (byte)(w2[i] - 48);
-				if (w2[i] > 9)
-					w2[i] = (byte)(w2[i] - 7);
+				_Card[i] = (byte)(_Card[i] - 48);
+				if (_Card[i] > 9)
+					_Card[i] = (byte)(_Card[i] - 7);
 			}
 
-			byte[] w3 = new byte[8] {0, 0, 0, 0, (byte)((w2[0] << 4) + w2[1]), (byte)((w2[2] << 4) + w2[3]), (byte)((w2[4] << 4) + w2[5]), (byte)((w2[6] << 4) + w2[7])};
-			Array.Copy(w3, 0, w2, 0, 8);
+			byte[] PackedCard = new byte[8] {0, 0, 0, 0, (byte)((_Card[0] << 4) + _Card[1]), (byte)((_Card[2] << 4) + _Card[3]), (byte)((_Card[4] << 4) + _Card[5]), (byte)((_Card[6] << 4) + _Card[7])};
+			Array.Copy(PackedCard, 0, _Card, 0, 8);
 
 			byte[] _WithFingerCheck = ToByteArray(WithFinger);
 			byte[] _Finger1 = ToByteArray((Int16)info.GetFingerCheck(1));
 			byte[] _Finger2 = ToByteArray((Int16)info.GetFingerCheck(2));
 			byte[] _Finger3 = ToByteArray((Int16)info.GetFingerCheck(3));
 			byte[] _Reserved = {0x00, 0x00};
-			int DataLen = _DeviceID.Length + CommandType.Length + Len.Length + _Index.Length + Name.Length + w2.Length + _WithFingerCheck.Length + _Finger1.Length * 3 + _Reserved.Length;
+			int DataLen = _DeviceID.Length + CommandType.Length + Len.Length + _Index.Length + Name.Length + _Card.Length + _WithFingerCheck.Length + _Finger1.Length * 3 + _Reserved.Length;
 
 			byte[] data2 = CombineBytes(DataLen,
 			                            _DeviceID,
@@ -2039,7 +2028,7 @@ namespace Comm6091
 			                            Len,
 			                            _Index,
 			                            Name,
-			                            w2,
+			                            _Card,
 			                            _WithFingerCheck,
 			                            _Finger1,
 			                            _Finger2,
@@ -2063,7 +2052,6 @@ namespace Comm6091
 		private int GetWordCount(byte[] data, int LimitLen)
 		{
 			int wLen = 0;
-			List<int> idx = new List<int>();
 			for (int i = 0; i < data.Length && wLen < LimitLen; i++)
 			{
 				if (data[i] < 128)
@@ -2103,17 +2091,17 @@ namespace Comm6091
 			int wl = this.GetWordCount(_SpotName, 20);
 			System.Array.Copy(_SpotName, SpotName, wl);
 
-			byte[] w2 = ToByteArray(SpotInfo.CardNumber, 8, (char)48, false);
+			byte[] _Card = ToByteArray(SpotInfo.CardNumber, 8, (char)48, false);
 
-			for (int i = 0; i < w2.Length; i++)
+			for (int i = 0; i < _Card.Length; i++)
 			{
-				w2[i] = (byte)(w2[i] - 48);
-				if (w2[i] > 9)
-					w2[i] = (byte)(w2[i] - 7);
+				_Card[i] = (byte)(_Card[i] - 48);
+				if (_Card[i] > 9)
+					_Card[i] = (byte)(_Card[i] - 7);
 			}
 
-			byte[] w1 = new byte[8] {0, 0, 0, 0, (byte)((w2[0] << 4) + w2[1]), (byte)((w2[2] << 4) + w2[3]), (byte)((w2[4] << 4) + w2[5]), (byte)((w2[6] << 4) + w2[7])};
-			Array.Copy(w1, 0, w2, 0, 8);
+			byte[] PackedCard = new byte[8] {0, 0, 0, 0, (byte)((_Card[0] << 4) + _Card[1]), (byte)((_Card[2] << 4) + _Card[3]), (byte)((_Card[4] << 4) + _Card[5]), (byte)((_Card[6] << 4) + _Card[7])};
+			Array.Copy(PackedCard, 0, _Card, 0, 8);
 
 
 			byte[][] ItemsBuf =
@@ -2164,7 +2152,7 @@ namespace Comm6091
 
 			byte[] _Reserved = {0x00, 0x00};
 			int DataLen = _DeviceID.Length + CommandType.Length + Len.Length + _Index.Length +
-			              _isFingerCheck.Length + _TotalItem.Length + SpotName.Length + w2.Length + 330 + _Reserved.Length;
+			              _isFingerCheck.Length + _TotalItem.Length + SpotName.Length + _Card.Length + 330 + _Reserved.Length;
 			byte[] data2 = CombineBytes(DataLen, _DeviceID,
 			                            CommandType,
 			                            Len,
@@ -2172,7 +2160,7 @@ namespace Comm6091
 			                            _isFingerCheck,
 			                            _TotalItem,
 			                            SpotName,
-			                            w2,
+			                            _Card,
 			                            _Items,
 			                            _Reserved);
 
@@ -2204,7 +2192,7 @@ namespace Comm6091
 			byte[] Len = ToByteArray((Int16)0x8A);
 			byte[] _Plant = new byte[0x8A];
 
-			_Plant[0] = (byte)Index;
+			_Plant[0] = Index;
 
 			if (p.DeviceList.Count > 50)
 				_Plant[1] = 50;
@@ -2215,25 +2203,25 @@ namespace Comm6091
 
 			// Card digits are packed as in WriteUserInfo; only bytes 4-7 of that packing are
 			// copied into the payload.
-			byte[] w2 = ToByteArray(p.CardID, 8, (char)48, false);
-			for (int i = 0; i < w2.Length; i++)
+			byte[] _Card = ToByteArray(p.CardID, 8, (char)48, false);
+			for (int i = 0; i < _Card.Length; i++)
 			{
-				w2[i] = (byte)(w2[i] - 48);
-				if (w2[i] > 9)
-					w2[i] = (byte)(w2[i] - 7);
+				_Card[i] = (byte)(_Card[i] - 48);
+				if (_Card[i] > 9)
+					_Card[i] = (byte)(_Card[i] - 7);
 			}
 
-			byte[] w3 = new byte[8] {0, 0, 0, 0, (byte)((w2[0] << 4) + w2[1]), (byte)((w2[2] << 4) + w2[3]), (byte)((w2[4] << 4) + w2[5]), (byte)((w2[6] << 4) + w2[7])};
-			Array.Copy(w3, 4, _Plant, 4, 4);
+			byte[] PackedCard = new byte[8] {0, 0, 0, 0, (byte)((_Card[0] << 4) + _Card[1]), (byte)((_Card[2] << 4) + _Card[3]), (byte)((_Card[4] << 4) + _Card[5]), (byte)((_Card[6] << 4) + _Card[7])};
+			Array.Copy(PackedCard, 4, _Plant, 4, 4);
 
 			byte[] _Name = ToByteArray(p.PlantName, 30, (char)0, true);
 			Array.Copy(_Name, 0, _Plant, 8, 30);
 
 			for (int i = 0; i < p.DeviceList.Count && i < 50; i++)
 			{
-				byte[] w = ToByteArray((Int16)p.DeviceList[i]);
+				byte[] _Device = ToByteArray((Int16)p.DeviceList[i]);
 				// Device i goes at 38 + 2i, so the 50th (i = 49) ends at byte 137.
-				Array.Copy(w, 0, _Plant, 38 + (i << 1), 2);
+				Array.Copy(_Device, 0, _Plant, 38 + (i << 1), 2);
 			}
 
 			byte[] _Reserved = new byte[] {0x00, 0x00};
@@ -2375,7 +2363,7 @@ namespace Comm6091
 		public void WriteResource(int DeviceID, bool More, int offset, byte[] Data)
 		{
 			byte[] _DeviceID = ToByteArray((Int16)DeviceID);
-			byte[] CommandType = {(Byte)0x34}; //52
+			byte[] CommandType = {0x34}; //52
 			byte[] Len = {0x01, 0x4};
 			byte[] PackID = new byte[1];
 			byte[] _Offset = ToByteArray(offset);
@@ -2463,21 +2451,20 @@ namespace Comm6091
 			byte[] APN2 = ToByteArray(APN.ToUpper() + "\x0d");
 			string User2 = (User == null ? "" : User);
 			string Password2 = (Password == null ? "" : Password);
-			string Tempx = "";
-			Tempx = (APN.Length > 64 ? APN.Substring(0, 64) : APN).ToUpper();
-			Tempx = "\"" + Tempx + "\"" + "," +
+			string Credentials = (APN.Length > 64 ? APN.Substring(0, 64) : APN).ToUpper();
+			Credentials = "\"" + Credentials + "\"" + "," +
 			        "\"" + (User2.Length > 30 ? User2.Substring(0, 30) : User2) + "\"" + "," +
 			        "\"" + (Password2.Length > 30 ? Password2.Substring(0, 30) : Password2) + "\"" + "\0";
 
 			// APN is cut to 64 characters and upper-cased as in its own line; user and password are
 			// cut to 30 and sent as given.
-			byte[] APN1 = ToByteArray(Tempx);
+			byte[] _Credentials = ToByteArray(Credentials);
 
 			byte[] APNPhy = new byte[288];
 			Array.Copy(HostName2, APNPhy, HostName2.Length > 79 ? 79 : HostName2.Length);
 			Array.Copy(Port2, 0, APNPhy, 80, Port2.Length > 7 ? 7 : Port2.Length);
 			Array.Copy(APN2, 0, APNPhy, 80 + 16, APN2.Length > 64 ? 64 : APN2.Length);
-			Array.Copy(APN1, 0, APNPhy, 160, APN1.Length > 128 ? 128 : APN1.Length);
+			Array.Copy(_Credentials, 0, APNPhy, 160, _Credentials.Length > 128 ? 128 : _Credentials.Length);
 
 			byte[] _Reserved1 = new byte[] {0x00, 0x00};
 			int DataLen = _DeviceID.Length + CommandType.Length + Len.Length + APNPhy.Length + _Reserved1.Length;
@@ -2572,7 +2559,7 @@ namespace Comm6091
 					mm[i] = Convert.ToByte(ar[i]);
 				}
 			}
-			catch (Exception exp)
+			catch (Exception)
 			{
 			}
 			return mm;
@@ -2723,9 +2710,8 @@ namespace Comm6091
 
 		/// <summary>
 		/// Sums bytes 1 through Length-4 of the unescaped frame and keeps the low 16 bits. That is
-		/// every byte after the opening 0x7F, up to but not including the two checksum bytes. Each
-		/// branch adds the byte's own value. For GetDeviceID's frame 7F FF FF 20 00 00 00 00 7F the
-		/// sum is 0xFF + 0xFF + 0x20 = 0x21E.
+		/// every byte after the opening 0x7F, up to but not including the two checksum bytes. For
+		/// GetDeviceID's frame 7F FF FF 20 00 00 00 00 7F the sum is 0xFF + 0xFF + 0x20 = 0x21E.
 		/// </summary>
 		private int CheckSum(byte[] bt)
 		{
@@ -2734,18 +2720,7 @@ namespace Comm6091
 			int i = 0;
 			for (i = 1; i < bt.Length - 3; i++)
 			{
-				if (bt[i] == 0x7f)
-				{
-					sum = sum + 0x7f;
-				}
-				else if (bt[i] == 0x7e)
-				{
-					sum = sum + 0x7e;
-				}
-				else
-				{
-					sum = sum + bt[i];
-				}
+				sum = sum + bt[i];
 			}
 
 			sum = 0xFFFF & sum;
@@ -2819,14 +2794,7 @@ namespace Comm6091
 			byte[] s = System.Text.Encoding.Default.GetBytes(str);
 			for (int i = 0; i < l; i++)
 			{
-				if (s[i] < 0x80)
-				{
-					tmp = tmp + System.Convert.ToString(s[i], 16);
-				}
-				else
-				{
-					tmp = tmp + System.Convert.ToString(s[i], 16);
-				}
+				tmp = tmp + System.Convert.ToString(s[i], 16);
 			}
 			return tmp;
 		}
@@ -2969,7 +2937,7 @@ namespace Comm6091
 				}
 
 				serialPort1.Open();
-				m_Opend = true;
+				m_Opened = true;
 				OpenMeterEventArgs e = new OpenMeterEventArgs(true, 0, serialPort1.PortName + " is ready");
 				virOnOpenMeter(e);
 				serialPort1.DataReceived -= serialPort1_DataReceived;
@@ -2977,8 +2945,7 @@ namespace Comm6091
 			}
 			catch (System.Exception exp)
 			{
-				m_Opend = false;
-				OpenMeterEventArgs e = new OpenMeterEventArgs(false, -1, exp.Message);
+				m_Opened = false;
 				throw exp;
 			}
 		}
@@ -2986,7 +2953,7 @@ namespace Comm6091
 		public void CloseMeter()
 		{
 			serialPort1.Close();
-			m_Opend = false;
+			m_Opened = false;
 			tReceiveTimer.Stop();
 			tReceiveTimer.Enabled = false;
 			timer4.Enabled = false;
@@ -3073,7 +3040,7 @@ namespace Comm6091
 		{
 			get
 			{
-				return m_Opend;
+				return m_Opened;
 			}
 		}
 		/// <summary>
