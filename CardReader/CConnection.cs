@@ -23,9 +23,6 @@ namespace CardReader
 		{
 		}
 
-		~CConnection()
-		{}
-
 		public string Account
 		{
 			get { return m_Account; }
@@ -133,17 +130,16 @@ namespace CardReader
 		/// </summary>
 		public string getShortConnectString(string sFileName)
 		{
-			string name = sFileName;
 			string result = "";
 
-			if(!File.Exists(name))
+			if(!File.Exists(sFileName))
 				return "";
 
 			XmlDocument doc = new XmlDocument();
 			doc.XmlResolver = null;
 			try
 			{
-				doc.Load(name);
+				doc.Load(sFileName);
 				XmlNode node = doc.SelectSingleNode("Database/Connection/Password/text()");
 				result = "Provider=SQLOLEDB.1;";
 				// A missing or empty password is allowed and only drops the Password key, whereas
@@ -220,10 +216,9 @@ namespace CardReader
 		/// </summary>
 		public string getConnectionEx(string sFileName)
 		{
-			string name = sFileName;
 			string result = "";
 
-			if(!File.Exists(name))
+			if(!File.Exists(sFileName))
 				return "";
 
 			XmlDocument doc = new XmlDocument();
@@ -232,7 +227,7 @@ namespace CardReader
 			doc.XmlResolver = null;
 			try
 			{
-				doc.Load(name);
+				doc.Load(sFileName);
 				XmlNode node = doc.SelectSingleNode("Database/Connection/Password/text()");
 				result = "Provider=SQLOLEDB.1;";
 				if(node != null)
