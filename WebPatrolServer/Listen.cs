@@ -9,7 +9,6 @@ using System.IO;
 using System.Data.SqlClient;
 using System.Data;
 using System.Drawing;
-using WebPatrolServer;
 using WebPatrolServer8;
 using CardReader;
 
@@ -139,14 +138,14 @@ namespace WebPatrolServer
             }
             if (lst.Count > 3)
             {
-                int sv1 = (lst[lst.Count - 3] << 8) | (lst[lst.Count - 2]);
+                int frameSum = (lst[lst.Count - 3] << 8) | (lst[lst.Count - 2]);
                 Check_Value = Check_Value & 0xFFFF;
                 Result = 0;
                 if (flag != 2)
                 {
                     Result = 1;
                 }
-                if (sv1 != Check_Value)
+                if (frameSum != Check_Value)
                 {
                     Result = 2;
                 }
@@ -199,18 +198,15 @@ namespace WebPatrolServer
                 if (e.BytesTransferred > 0) // Receieved data length > 0
                 {
                     byte[] data = new byte[e.BytesTransferred];
-                    byte[] rcdata = new byte[e.BytesTransferred];
+                    byte[] rcdata;
                     ShowInfo("Received Length: " + e.BytesTransferred);
-                    using (FileStream ms0 = null)
+                    try
                     {
-                        try
-                        {
-                            Array.Copy(dt, data, e.BytesTransferred);//复制有效数据
-                        }
-                        catch (Exception ee)
-                        {
-                            pp.ShowBalloonTip(300, "", ee.Message, ToolTipIcon.Error);
-                        }
+                        Array.Copy(dt, data, e.BytesTransferred);//复制有效数据
+                    }
+                    catch (Exception ee)
+                    {
+                        pp.ShowBalloonTip(300, "", ee.Message, ToolTipIcon.Error);
                     }
                     int Result = 0;
                     ShowInfo("Checking data...");
@@ -299,7 +295,7 @@ namespace WebPatrolServer
                             {
                                 #region Patrol
                                 CPatrolData cp = new CPatrolData();
-                                byte[] cach = new byte[Math.Min((int)rcdata[5], rcdata.Length - 6)];
+                                byte[] cach = new byte[Math.Min(rcdata[5], rcdata.Length - 6)];
                                 ShowInfo("Cach size:" + cach.Length);
                                 Array.Copy(rcdata, 6, cach, 0, cach.Length);
                                 if (cach.Length >= 174)
@@ -312,16 +308,16 @@ namespace WebPatrolServer
                                     {
                                         ShowInfo("Error:" + cp.m_Description);
                                     }
-                                    string ret1 = "";
-                                    int ret2 = RouteID > 0 ? SaveF1PatrolRecord(DeviceID, RouteID, cp, out ret1) : 0;
+                                    string saveError = "";
+                                    int saveResult = RouteID > 0 ? SaveF1PatrolRecord(DeviceID, RouteID, cp, out saveError) : 0;
                                     try
                                     {
-                                        if (ret2 < 0)
+                                        if (saveResult < 0)
                                         {
                                             SaveToLogFile(data);
                                         }
                                     }
-                                    catch (Exception ex)
+                                    catch (Exception)
                                     {
                                     }
                                     dgHandler dg1 = delegate()
@@ -329,7 +325,7 @@ namespace WebPatrolServer
                                         pp.ShowBalloonTip(300, "Data Receive", "Patrol Record Received", ToolTipIcon.Info);
                                     };
                                     list.Invoke(dg1);
-                                    if (ret2 >= 0)
+                                    if (saveResult >= 0)
                                     {
                                         dgHandler dg = delegate()
                                         {
@@ -351,9 +347,9 @@ namespace WebPatrolServer
                                             {
                                                 list.Items.RemoveAt(0);
                                             }
-                                            if (ret2 < 0)
+                                            if (saveResult < 0)
                                             {
-                                                list.Items.Add(ret1);
+                                                list.Items.Add(saveError);
                                             }
                                             if (checkBox1.Checked)
                                             {
@@ -410,15 +406,15 @@ namespace WebPatrolServer
                             {
                                 #region Alarm
                                 ShowInfo("Alarm...");
-                                long SpotCard0 = rcdata[10] << 24 | rcdata[11] << 16 | rcdata[12] << 8 | rcdata[13];
-                                string SCard0 = SpotCard0.ToString("x").ToUpper();
-                                if (SCard0.Length > 8)
+                                long PersonCard = rcdata[10] << 24 | rcdata[11] << 16 | rcdata[12] << 8 | rcdata[13];
+                                string PCard = PersonCard.ToString("x").ToUpper();
+                                if (PCard.Length > 8)
                                 {
-                                    SCard0 = SCard0.Substring(SCard0.Length - 8, 8);
+                                    PCard = PCard.Substring(PCard.Length - 8, 8);
                                 }
-                                if (SCard0.Length < 8)
+                                if (PCard.Length < 8)
                                 {
-                                    SCard0 = new string('0', 8 - SCard0.Length) + SCard0;
+                                    PCard = new string('0', 8 - PCard.Length) + PCard;
                                 }
                                 long SpotCard = rcdata[18] << 24 | rcdata[19] << 16 | rcdata[20] << 8 | rcdata[21];
                                 string SCard = SpotCard.ToString("x").ToUpper();
@@ -453,8 +449,8 @@ namespace WebPatrolServer
                                     itm.SubItems.Add(client.RemoteEndPoint.ToString());
                                     itm.SubItems.Add(SCard);
                                     itm.SubItems.Add(GetSpotName(SCard));
-                                    itm.SubItems.Add(SCard0);
-                                    itm.SubItems.Add(GetUserName(SCard0));
+                                    itm.SubItems.Add(PCard);
+                                    itm.SubItems.Add(GetUserName(PCard));
                                     itm.SubItems.Add("");
                                     itm.SubItems.Add(receivestr);
                                     itm.ForeColor = Color.Red;
@@ -463,8 +459,8 @@ namespace WebPatrolServer
                                 };
                                 list.Invoke(dg1);
 
-                                string ressult = "";
-                                SaveF1PatrolRecord(DeviceID, RouteID, new CPatrolData() { m_PersonCard = SCard0, m_SpotCard = SCard, m_PatrolTime = alarmTime }, out ressult, true);
+                                string saveError = "";
+                                SaveF1PatrolRecord(DeviceID, RouteID, new CPatrolData() { m_PersonCard = PCard, m_SpotCard = SCard, m_PatrolTime = alarmTime }, out saveError, true);
                                 Thread.Sleep(200);
                                 byte[] dat = { 0x49, 0x6E, 79, 75 };
                                 client.Send(dat);
@@ -477,31 +473,31 @@ namespace WebPatrolServer
                             }
                             if (FID == 34)
                             {
-                                byte[] dd = new byte[11];
-                                dd[0] = 0x49;
-                                dd[1] = 0x6E;
+                                byte[] reply = new byte[11];
+                                reply[0] = 0x49;
+                                reply[1] = 0x6E;
                                 int yy = DateTime.Now.Year;
                                 if(yy < 2000)
                                 {
                                     yy += 2000;
                                 }
                                 string syy = yy.ToString();
-                                dd[2] = byte.Parse(syy.Substring(0, 1));
-                                dd[3] = byte.Parse(syy.Substring(1, 1));
-                                dd[4] = byte.Parse(syy.Substring(2, 1));
-                                dd[5] = byte.Parse(syy.Substring(3, 1));
-                                dd[6] = (byte)DateTime.Now.Month;
-                                dd[7] = (byte)DateTime.Now.Day;
-                                dd[8] = (byte)DateTime.Now.Hour;
-                                dd[9] = (byte)DateTime.Now.Minute;
-                                dd[10] = (byte)DateTime.Now.Second;
-                                string ssss = "";
+                                reply[2] = byte.Parse(syy.Substring(0, 1));
+                                reply[3] = byte.Parse(syy.Substring(1, 1));
+                                reply[4] = byte.Parse(syy.Substring(2, 1));
+                                reply[5] = byte.Parse(syy.Substring(3, 1));
+                                reply[6] = (byte)DateTime.Now.Month;
+                                reply[7] = (byte)DateTime.Now.Day;
+                                reply[8] = (byte)DateTime.Now.Hour;
+                                reply[9] = (byte)DateTime.Now.Minute;
+                                reply[10] = (byte)DateTime.Now.Second;
+                                string timeText = "";
                                 for (int i = 2; i <= 10; i++)
                                 {
-                                    ssss = ssss + " " + dd[i].ToString();
+                                    timeText = timeText + " " + reply[i].ToString();
                                 }
-                                Console.WriteLine(ssss);
-                                client.Send(dd);
+                                Console.WriteLine(timeText);
+                                client.Send(reply);
                             }
                         }
                         else
@@ -583,12 +579,8 @@ namespace WebPatrolServer
                     using (SqlCommand cmd = new SqlCommand())
                     {
                         cmd.Connection = cnn;
-                        SqlDataAdapter adp = null;
-                        DataTable tbl = null;
                         try
                         {
-                            adp = new SqlDataAdapter();
-                            tbl = new DataTable();
                             SQL = string.Format("Insert Into rcData (DeviceID, CardID, InspCard, cTime, isAgent, rcData) Values "
                                 + "({0}, @CardID, @InspCard, @Time, {1}, @p)",
                                 DeviceID, isAgent);
@@ -603,12 +595,6 @@ namespace WebPatrolServer
                         {
                             ret = -1;
                             ShowInfo("Err:" + ex.Message);
-                        }
-                        finally
-                        {
-                            tbl.Clear();
-                            tbl.Dispose();
-                            adp.Dispose();
                         }
                     }
                 }
@@ -648,7 +634,7 @@ namespace WebPatrolServer
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }
@@ -689,7 +675,7 @@ namespace WebPatrolServer
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }
@@ -761,7 +747,7 @@ namespace WebPatrolServer
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return ret;
@@ -776,8 +762,6 @@ namespace WebPatrolServer
             bool reIdentitied = false;
             int result1 = 0;
             DateTime dt;
-            SqlDataAdapter adp = new SqlDataAdapter();
-            DataTable tbl = new DataTable();
             ret = "";
             for (int i = 0, j = 0; i < 50 && j <= 0; i++)
             {
@@ -901,7 +885,7 @@ namespace WebPatrolServer
                                     cmd.Parameters.AddWithValue("@PersonCard", rcs.m_PersonCard ?? "");
                                     cmd.Parameters.AddWithValue("@Comments", rcs.m_Description ?? "");
                                     cmd.ExecuteNonQuery();
-                                    long id0 = GetNewIDEx(cnn, "ReceiveEvent", "ReceiveID");
+                                    long ReceiveID = GetNewIDEx(cnn, "ReceiveEvent", "ReceiveID");
                                     
                                     if (!isAlert)
                                     {
@@ -917,7 +901,7 @@ namespace WebPatrolServer
                                         }
                                         cmd.CommandText = string.Format("Insert Into ReceiveEvent (ReceiveID, ReceiveTime, OriginID, DeviceID) Values " +
                                             "({0}, '{1}', {2}, {3})", 
-                                            id0,
+                                            ReceiveID,
                                             DateTime.Now.ToString(),
                                             ID,
                                             DeviceID
@@ -927,7 +911,7 @@ namespace WebPatrolServer
                                     {
                                         cmd.CommandText = string.Format("Insert Into ReceiveEvent (ReceiveID, ReceiveTime, OriginID, DeviceID, EventType) Values " +
                                             "({0}, '{1}', {2}, {3}, {4})",
-                                            id0,
+                                            ReceiveID,
                                             DateTime.Now.ToString(),
                                             ID,
                                             DeviceID,
@@ -1013,7 +997,7 @@ namespace WebPatrolServer
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 ID = -1;
                 RouteName = "";
@@ -1049,7 +1033,7 @@ namespace WebPatrolServer
                     ID = 0;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 ID = -1;
             }
@@ -1065,8 +1049,8 @@ namespace WebPatrolServer
 
         public void GenPatrolData(byte[] Data, out CPatrolData pd)
         {
-            int Target = 0;
-            uint Card0 = 0, Card = 0;
+            int tempValue = 0;
+            uint SpotCard = 0, PersonCard = 0;
             pd = new CPatrolData();
             if (Data == null || Data.Length < 174)
             {
@@ -1074,35 +1058,35 @@ namespace WebPatrolServer
                 pd.m_Description = "Data contains error";
                 return;
             }
-            Target = Data[0] * 256 + Data[1];
-            if (Target != 0)
+            tempValue = Data[0] * 256 + Data[1];
+            if (tempValue != 0)
             {
                 pd.m_isFingerCheck = true;
-                pd.m_Agent = Target & 0x02;
+                pd.m_Agent = tempValue & 0x02;
             }
             else
             {
                 pd.m_isFingerCheck = false;
             }
-            string strArea = "";
-            Card0 = (uint)Data[14] * 256 * 256 * 256 + (uint)Data[15] * 256 * 256 + (uint)Data[16] * 256 + Data[17];
-            strArea = Convert.ToString(Card0, 16);
-            if (strArea.Length < 8)
+            string strCard = "";
+            SpotCard = (uint)Data[14] * 256 * 256 * 256 + (uint)Data[15] * 256 * 256 + (uint)Data[16] * 256 + Data[17];
+            strCard = Convert.ToString(SpotCard, 16);
+            if (strCard.Length < 8)
             {
-                strArea = new string('0', 8 - strArea.Length) + strArea;
+                strCard = new string('0', 8 - strCard.Length) + strCard;
             }
-            pd.m_SpotCard = strArea.ToUpper();
-            Card = (uint)Data[6] * 256 * 256 * 256 + (uint)Data[7] * 256 * 256 + (uint)Data[8] * 256 + Data[9];
-            if (Card == 0)
+            pd.m_SpotCard = strCard.ToUpper();
+            PersonCard = (uint)Data[6] * 256 * 256 * 256 + (uint)Data[7] * 256 * 256 + (uint)Data[8] * 256 + Data[9];
+            if (PersonCard == 0)
             {
-                Card = (uint)Data[2] * 256 + Data[3];
+                PersonCard = (uint)Data[2] * 256 + Data[3];
             }
-            strArea = Convert.ToString(Card, 16);
-            if (strArea.Length < 8)
+            strCard = Convert.ToString(PersonCard, 16);
+            if (strCard.Length < 8)
             {
-                strArea = new string('0', 8 - strArea.Length) + strArea;
+                strCard = new string('0', 8 - strCard.Length) + strCard;
             }
-            pd.m_PersonCard = strArea.ToUpper();
+            pd.m_PersonCard = strCard.ToUpper();
             int yy = 0;
             int mm = 0;
             int dd = 0;
@@ -1121,7 +1105,7 @@ namespace WebPatrolServer
             mm0 = Data[19];
             if (mm0 < 1 || mm0 > 12)
             {
-                mm = (byte)1;
+                mm = 1;
             }
             else
             {
@@ -1130,7 +1114,7 @@ namespace WebPatrolServer
             dd0 = Data[20];
             if (dd0 < 1 || dd0 > 31)
             {
-                dd = (byte)1;
+                dd = 1;
             }
             else
             {
@@ -1169,7 +1153,7 @@ namespace WebPatrolServer
                 dt = new DateTime(yy, mm, dd, hh, min, ss);
                 pd.m_PatrolTime = dt;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 pd.m_PatrolTime = DateTime.Now;
                 pd.m_Description = "Patrol time is error, the origin date is:" + yy0.ToString() + "-" + mm0.ToString() + "-" + dd0.ToString()
@@ -1179,15 +1163,14 @@ namespace WebPatrolServer
             }
             int TempIndex = 24;
             int Index = 0;
-            double d = 0;
-            int a = 0;
+            double dblValue = 0;
             bool isLogicItem = false;
             pd.m_ItemData = new List<CItemData>();
             for (; TempIndex < 174; TempIndex += 10)
             {
                 pd.m_ItemData.Add(new CItemData());
-                Target = Data[TempIndex] * 256 + Data[TempIndex + 1];
-                if (Target > 0)
+                tempValue = Data[TempIndex] * 256 + Data[TempIndex + 1];
+                if (tempValue > 0)
                 {
                     isLogicItem = true;
                 }
@@ -1196,8 +1179,8 @@ namespace WebPatrolServer
                     isLogicItem = false;
                 }
                 pd.m_ItemData[Index].isLogicItem = isLogicItem;
-                Target = Data[TempIndex + 2] * 256 + Data[TempIndex + 3];
-                pd.m_ItemData[Index].ItemNameIndex = Target;
+                tempValue = Data[TempIndex + 2] * 256 + Data[TempIndex + 3];
+                pd.m_ItemData[Index].ItemNameIndex = tempValue;
                 if (isLogicItem)
                 {
                     //Logic item
@@ -1205,35 +1188,14 @@ namespace WebPatrolServer
                 }
                 else
                 {
-                    Target = Data[TempIndex + 4] * 256 * 256 * 256 + Data[TempIndex + 5] * 256 * 256 + Data[TempIndex + 6] * 256 + Data[TempIndex + 7];
-                    d = Data[TempIndex + 8] * 256 + Data[TempIndex + 9];
-                    switch (d.ToString().Length)
-                    {
-                        case 0:
-                            a = 10000;
-                            break;
-                        case 1:
-                            a = 10000;
-                            break;
-                        case 2:
-                            a = 10000;
-                            break;
-                        case 3:
-                            a = 10000;
-                            break;
-                        case 4:
-                            a = 10000; 
-                            break;
-                        default:
-                            a = 10000;
-                            break;
-                    }
-                    d = d / a;
-                    if (Target >= 0)
-                        d = d + Target;
+                    tempValue = Data[TempIndex + 4] * 256 * 256 * 256 + Data[TempIndex + 5] * 256 * 256 + Data[TempIndex + 6] * 256 + Data[TempIndex + 7];
+                    dblValue = Data[TempIndex + 8] * 256 + Data[TempIndex + 9];
+                    dblValue = dblValue / 10000;
+                    if (tempValue >= 0)
+                        dblValue = dblValue + tempValue;
                     else
-                        d = Target - d;
-                    pd.m_ItemData[Index].Value = d;
+                        dblValue = tempValue - dblValue;
+                    pd.m_ItemData[Index].Value = dblValue;
                 }
                 Index++;
             }
