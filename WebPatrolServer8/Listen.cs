@@ -114,7 +114,7 @@ namespace WebPatrolServer8
 			List<byte> pack = new List<byte>();
 			int Status = 0;
 			int i = 0;
-			int p = 0;
+			int frameSum = 0;
 			int sumCheck = 0;
 
 			i = 0;
@@ -131,13 +131,13 @@ namespace WebPatrolServer8
 					if (data[i] == 0x7E && data[i + 1] == 0x5E)
 					{
 						sumCheck += 0x7F;
-						pack.Add((byte)0x7F);
+						pack.Add(0x7F);
 						i += 2;
 					}
 					else if (data[i] == 0x7E && data[i + 1] == 0x5D)
 					{
 						sumCheck += 0x7E;
-						pack.Add((byte)0x7E);
+						pack.Add(0x7E);
 						i += 2;
 					}
 					else
@@ -165,12 +165,12 @@ namespace WebPatrolServer8
 
 			if (pack.Count > 3)
 			{
-				p = (pack[pack.Count - 3] << 8) | pack[pack.Count - 2];
+				frameSum = (pack[pack.Count - 3] << 8) | pack[pack.Count - 2];
 				sumCheck = (sumCheck - pack[pack.Count - 3] - pack[pack.Count - 2]) & 0xffff;
 				Result = 0;
 				if (Status != 2)
 					Result = 1;    //非標准數據包，無0x7F包尾
-				if (p != sumCheck)
+				if (frameSum != sumCheck)
 					Result = 2;    //數據校驗不一致
 			}
 			else
@@ -184,7 +184,7 @@ namespace WebPatrolServer8
 			if (e.BytesTransferred > 0)
 			{
 				byte[] subpack = new byte[e.BytesTransferred];
-				byte[] pack = new byte[e.BytesTransferred];
+				byte[] pack;
 
 				Array.Copy(dt, subpack, e.BytesTransferred);
 				int Result = 0;
@@ -492,8 +492,8 @@ namespace WebPatrolServer8
 		}
 		public void GenPatrolData(byte[] Data, out CPatrolData pd)
 		{
-			int orig = 0;
-			UInt32 ucOrg;
+			int tempValue = 0;
+			UInt32 cardValue;
 
 			pd = new CPatrolData();
 
@@ -504,39 +504,39 @@ namespace WebPatrolServer8
 				return;
 			}
 
-			orig = (Data[0] << 8) + Data[1];
-			if (orig != 0x0000)
+			tempValue = (Data[0] << 8) + Data[1];
+			if (tempValue != 0x0000)
 			{
 				pd.m_isFingerCheck = true;
-				pd.m_Agent = orig & 2;
+				pd.m_Agent = tempValue & 2;
 			}
 			else
 			{
 				pd.m_isFingerCheck = false;
 			}
 
-			string strHex2 = "";
-			ucOrg = (UInt32)(Data[14] << 24) | (UInt32)(Data[15] << 16) | (UInt32)(Data[16] << 8) | (Data[17]);
-			strHex2 = Convert.ToString((long)ucOrg, 16);
-			if (strHex2.Length < 8)
+			string strCard = "";
+			cardValue = (UInt32)(Data[14] << 24) | (UInt32)(Data[15] << 16) | (UInt32)(Data[16] << 8) | (Data[17]);
+			strCard = Convert.ToString(cardValue, 16);
+			if (strCard.Length < 8)
 			{
-				strHex2 = new string('0', 8 - strHex2.Length) + strHex2;
+				strCard = new string('0', 8 - strCard.Length) + strCard;
 			}
-			pd.m_SpotCard = strHex2.ToUpper();
+			pd.m_SpotCard = strCard.ToUpper();
 
 			if (pd.m_isFingerCheck)
 			{
-				ucOrg = ((UInt32)(Data[2] << 8) | (Data[3]));
+				cardValue = ((UInt32)(Data[2] << 8) | (Data[3]));
 			}
 			else
-				ucOrg = (UInt32)((Data[6]) << 24) | (UInt32)((Data[7]) << 16) | (UInt32)((Data[8]) << 8) | ((Data[9]));
-			strHex2 = Convert.ToString((long)ucOrg, 16);
+				cardValue = (UInt32)((Data[6]) << 24) | (UInt32)((Data[7]) << 16) | (UInt32)((Data[8]) << 8) | ((Data[9]));
+			strCard = Convert.ToString(cardValue, 16);
 
-			if (strHex2.Length < 8)
+			if (strCard.Length < 8)
 			{
-				strHex2 = new string('0', 8 - strHex2.Length) + strHex2;
+				strCard = new string('0', 8 - strCard.Length) + strCard;
 			}
-			pd.m_PersonCard = strHex2.ToUpper();
+			pd.m_PersonCard = strCard.ToUpper();
 
 			//Time
 			int iYear = 0;
@@ -594,52 +594,30 @@ namespace WebPatrolServer8
 			int p = 24;
 			int i = 0;
 			double fValue = 0;
-			int precision = 0;
-			bool itmOpt = false;
+			bool isLogicItem = false;
 
 			pd.m_ItemData = new List<CItemData>();
 			while (p < 174)
 			{
 				pd.m_ItemData.Add(new CItemData());
-				orig = (Data[p] << 8) + Data[p + 1];  //標識類型
-				if (orig > 0)
-					itmOpt = true;
+				tempValue = (Data[p] << 8) + Data[p + 1];  //標識類型
+				if (tempValue > 0)
+					isLogicItem = true;
 				else
-					itmOpt = false;
-				pd.m_ItemData[i].isLogicItem = itmOpt;
+					isLogicItem = false;
+				pd.m_ItemData[i].isLogicItem = isLogicItem;
 
-				orig = (Data[p + 2] << 8) + Data[p + 3];    //設備項目
-				pd.m_ItemData[i].ItemNameIndex = orig;
-				if (!itmOpt)
+				tempValue = (Data[p + 2] << 8) + Data[p + 3];    //設備項目
+				pd.m_ItemData[i].ItemNameIndex = tempValue;
+				if (!isLogicItem)
 				{
-					orig = (Data[p + 4] << 24) + (Data[p + 5] << 16) + (Data[p + 6] << 8) + (Data[p + 7]); //整数部分
+					tempValue = (Data[p + 4] << 24) + (Data[p + 5] << 16) + (Data[p + 6] << 8) + (Data[p + 7]); //整数部分
 					fValue = (Data[p + 8] << 8) + Data[p + 9];                  //小数部分
-					switch (fValue.ToString().Length)
-					{
-						case 0:
-							precision = 10000;
-							break;
-						case 1:
-							precision = 10000;
-							break;
-						case 2:
-							precision = 10000;
-							break;
-						case 3:
-							precision = 10000;
-							break;
-						case 4:
-							precision = 10000;
-							break;
-						default:
-							precision = 10000;
-							break;
-					}
-					fValue /= precision;    //十进制化
-					if (orig >= 0)
-						fValue += orig; //10.234 = 10+0.234
+					fValue /= 10000;    //十进制化
+					if (tempValue >= 0)
+						fValue += tempValue; //10.234 = 10+0.234
 					else
-						fValue = orig - fValue;//-10.234 = -10-0.234
+						fValue = tempValue - fValue;//-10.234 = -10-0.234
 
 					pd.m_ItemData[i].Value = fValue;
 				}
@@ -808,7 +786,7 @@ namespace WebPatrolServer8
 		protected void ReceiveEnd(IAsyncResult ar)
 		{
 			Socket socket = (Socket)ar.AsyncState;
-			int count = socket.EndReceive(ar);
+			socket.EndReceive(ar);
 			string receivestr = DateTime.Now.ToString() + "    " + BitConverter.ToString(this.data);
 			dgHandler dg = delegate
 			{
