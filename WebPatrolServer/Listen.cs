@@ -21,7 +21,7 @@ namespace WebPatrolServer
         private bool _ShouldStop;
         public ListView list;
         public CheckBox checkBox1;
-        public NotifyIcon pp;
+        public NotifyIcon notifyIcon;
         public RichTextBox rct;
         public bool NoCheck = false;
         public bool For3G = false;
@@ -206,7 +206,7 @@ namespace WebPatrolServer
                     }
                     catch (Exception ee)
                     {
-                        pp.ShowBalloonTip(300, "", ee.Message, ToolTipIcon.Error);
+                        notifyIcon.ShowBalloonTip(300, "", ee.Message, ToolTipIcon.Error);
                     }
                     int Result = 0;
                     ShowInfo("Checking data...");
@@ -322,7 +322,7 @@ namespace WebPatrolServer
                                     }
                                     dgHandler dg1 = delegate()
                                     {
-                                        pp.ShowBalloonTip(300, "Data Receive", "Patrol Record Received", ToolTipIcon.Info);
+                                        notifyIcon.ShowBalloonTip(300, "Data Receive", "Patrol Record Received", ToolTipIcon.Info);
                                     };
                                     list.Invoke(dg1);
                                     if (saveResult >= 0)

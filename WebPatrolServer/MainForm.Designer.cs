@@ -31,7 +31,7 @@ namespace WebPatrolServer
             this.colLength = new System.Windows.Forms.ColumnHeader();
             this.checkBox1 = new System.Windows.Forms.CheckBox();
             this.infoBox = new System.Windows.Forms.ListBox();
-            this.pp = new System.Windows.Forms.NotifyIcon(this.components);
+            this.notifyIcon = new System.Windows.Forms.NotifyIcon(this.components);
             this.SuspendLayout();
             // 
             // list
@@ -83,11 +83,11 @@ namespace WebPatrolServer
             this.infoBox.Height = 120;
             this.infoBox.Name = "infoBox";
             // 
-            // pp
+            // notifyIcon
             // 
-            this.pp.Icon = System.Drawing.SystemIcons.Application;
-            this.pp.Text = "Web Patrol Server";
-            this.pp.Visible = true;
+            this.notifyIcon.Icon = System.Drawing.SystemIcons.Application;
+            this.notifyIcon.Text = "Web Patrol Server";
+            this.notifyIcon.Visible = true;
             // 
             // MainForm
             // 
@@ -118,6 +118,6 @@ namespace WebPatrolServer
         private System.Windows.Forms.ColumnHeader colLength;
         private System.Windows.Forms.CheckBox checkBox1;
         private System.Windows.Forms.ListBox infoBox;
-        private System.Windows.Forms.NotifyIcon pp;
+        private System.Windows.Forms.NotifyIcon notifyIcon;
     }
 }

@@ -23,7 +23,7 @@ namespace WebPatrolServer
             listen.list = list;
             listen.checkBox1 = checkBox1;
             listen.infoBox = infoBox;
-            listen.pp = pp;
+            listen.notifyIcon = notifyIcon;
             listen.clients = new List<ClientInfo>();
             listen.server = ListenSocket.Bind(port);
             ListenSocket.Run(listen.ListenClient);

@@ -28,7 +28,7 @@ namespace WebPatrolServer8
 
 		public ListView list;
 
-		public NotifyIcon pp;
+		public NotifyIcon notifyIcon;
 
 		public RichTextBox rct;
 
@@ -220,7 +220,7 @@ namespace WebPatrolServer8
 
 								dgHandler sndmsg = delegate
 								{
-									pp.ShowBalloonTip(300, "Data Receive", "Patrol Record Received", ToolTipIcon.Info);
+									notifyIcon.ShowBalloonTip(300, "Data Receive", "Patrol Record Received", ToolTipIcon.Info);
 								};
 								list.Invoke(sndmsg);
 
@@ -666,7 +666,7 @@ namespace WebPatrolServer8
 			}
 			catch (Exception ex)
 			{
-				list.Invoke(new dgHandler(delegate { pp.ShowBalloonTip(300, "", ex.Message, ToolTipIcon.Error); }));
+				list.Invoke(new dgHandler(delegate { notifyIcon.ShowBalloonTip(300, "", ex.Message, ToolTipIcon.Error); }));
 				nCount = 0;
 			}
 			finally

@@ -24,7 +24,7 @@ namespace WebPatrolServer8
             this.colFrom = new System.Windows.Forms.ColumnHeader();
             this.colData = new System.Windows.Forms.ColumnHeader();
             this.colLength = new System.Windows.Forms.ColumnHeader();
-            this.pp = new System.Windows.Forms.NotifyIcon(this.components);
+            this.notifyIcon = new System.Windows.Forms.NotifyIcon(this.components);
             this.SuspendLayout();
             // 
             // list
@@ -48,11 +48,11 @@ namespace WebPatrolServer8
             this.colData.Width = 500;
             this.colLength.Text = "Length";
             // 
-            // pp
+            // notifyIcon
             // 
-            this.pp.Icon = System.Drawing.SystemIcons.Application;
-            this.pp.Text = "Web Patrol Server 8";
-            this.pp.Visible = true;
+            this.notifyIcon.Icon = System.Drawing.SystemIcons.Application;
+            this.notifyIcon.Text = "Web Patrol Server 8";
+            this.notifyIcon.Visible = true;
             // 
             // MainForm
             // 
@@ -74,6 +74,6 @@ namespace WebPatrolServer8
         private System.Windows.Forms.ColumnHeader colFrom;
         private System.Windows.Forms.ColumnHeader colData;
         private System.Windows.Forms.ColumnHeader colLength;
-        private System.Windows.Forms.NotifyIcon pp;
+        private System.Windows.Forms.NotifyIcon notifyIcon;
     }
 }

@@ -18,7 +18,7 @@ namespace WebPatrolServer8
         private void MainForm_Load(object sender, EventArgs e)
         {
             listen.list = list;
-            listen.pp = pp;
+            listen.notifyIcon = notifyIcon;
             listen.clients = new List<ClientInfo>();
             listen.server = ListenSocket.Bind(port);
             ListenSocket.Run(listen.ListenClient);
